@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Fams;
 using Items;
 using Items.Craft;
-using LwfEyeDrops;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TMPro;
@@ -78,7 +77,6 @@ namespace IxreNia
             return FamHeadByID(id) ?? AnySprite(id);
         }
 
-        private static readonly List<MapShot> _mapShots = new List<MapShot>();
         private sealed class MapLand { public int X; public int Y; public int Biome; public bool Own; }
         private sealed class MapRate { public int Kind; public string Id; public float PerSec; }
         private sealed class MapDemand { public string Id; public int Current; public int Goal; public string Type = ""; public string Text = ""; }

@@ -603,7 +603,7 @@ namespace IxreNia
         }
 
         /// <summary>0 sizes to the text, a positive width is pinned, negative flexes.</summary>
-        private static TextMeshProUGUI Cell(RectTransform row, string value, int size, Color color, float width, bool right)
+        private static TextMeshProUGUI Cell(RectTransform row, string value, int size, Color color, float width = 0f, bool right = false)
         {
             TextMeshProUGUI text = NewText(row, value, size, color);
             if (right)

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
-using ObservableCollections;
-using R3;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
-using Utage;
 
 namespace IxreNia
 {
@@ -425,7 +424,7 @@ namespace IxreNia
                 EconomyGraphPlugin.PlaybackSpeed.Value = speed;
                 // While playing, the pending step is rescheduled from now at the new rate.
                 if (_mapPlaying)
-                    _mapPlayNext = Time.unscaledTime + PlayWait();
+                    _mapPlayNext = UnityEngine.Time.unscaledTime + PlayWait();
                 BuildMap();
             });
         }
@@ -462,14 +461,14 @@ namespace IxreNia
             if (!_mapPlaying || _mapPane == null || !_mapPane.gameObject.activeInHierarchy)
                 return false;
             // Unscaled time keeps playback independent of the game's time scale.
-            if (Time.unscaledTime < _mapPlayNext)
+            if (UnityEngine.Time.unscaledTime < _mapPlayNext)
                 return false;
             if (_mapStep < _mapShots.Count - 1)
                 _mapStep++;
             // Playback stops once the last shot is shown, including when it was already there.
             if (_mapStep >= _mapShots.Count - 1)
                 _mapPlaying = false;
-            _mapPlayNext = Time.unscaledTime + PlayWait();
+            _mapPlayNext = UnityEngine.Time.unscaledTime + PlayWait();
             BuildMap();
             return true;
         }
@@ -510,7 +509,7 @@ namespace IxreNia
                     // Pressing play on the last shot restarts from the first.
                     if (_mapStep >= _mapShots.Count - 1)
                         _mapStep = 0;
-                    _mapPlayNext = Time.unscaledTime + PlayWait();
+                    _mapPlayNext = UnityEngine.Time.unscaledTime + PlayWait();
                 }
                 BuildMap();
             });

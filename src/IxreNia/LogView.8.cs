@@ -9,11 +9,9 @@ using UI.InGameDialogue;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
-using Utility.Sprite;
 using Utility.Localization;
 using Pact;
 using BaseSystem;
-using Engme.SaveLoad;
 
 namespace IxreNia
 {
@@ -203,7 +201,7 @@ namespace IxreNia
                 marker.text = show ? "-" : "+";
             });
         }
-        static string TaxDialogueFaceName(string effect, int patron)
+        internal static string TaxDialogueFaceName(string effect, int patron)
         {
             try
             {
@@ -214,7 +212,7 @@ namespace IxreNia
             catch (Exception) { }
             return null;
         }
-        static Sprite FromLoadedCatalogs(string name)
+        internal static Sprite FromLoadedCatalogs(string name)
         {
             Sprite sprite = null;
             foreach (var catalog in Resources.FindObjectsOfTypeAll<UI.FaceIconCatalog>())

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Fams;
-using ZalraliaEyeDrops;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;

@@ -2,21 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
-using Utage;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Condition;
-using LWFED;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using BepInEx;
 using Utility.LWFApp;
 using GameState;
-using GameMap;
-using LWFED_RPG;
-using ExpandedCommand;
 namespace IxreNia;
 
 /// <summary>
@@ -76,13 +70,6 @@ internal static partial class LogView
     private const int PageSize = 100;
     private const int FigureHeight = 128;
     private const int HeadSize = 96;
-    private static readonly Color TextColor = UIParts.LOG_NAME_COLOR;
-    private static readonly Color DimColor = UIParts.FONT_COLOR_NAME_DESC;
-    private static readonly Color HeadColor = new Color(0.871f, 0.741f, 0.277f, 1f);
-    private static readonly Color LoseColor = new Color(0.96f, 0.55f, 0.55f);
-    private static readonly Color WinColor = new Color(0.6f, 0.95f, 0.6f);
-    private static readonly Color SelectedColor = new Color(1f, 0.9f, 0.4f);
-    private static readonly Color ClearColor = new Color(0f, 0f, 0f, 0f);
 
     private static GameObject _root;
     private static TMPro.TMP_FontAsset _font;
@@ -104,20 +91,7 @@ internal static partial class LogView
 
     private static int _sortColumn;
     private static bool _sortAscending;
-    /// <summary>
-    /// Indexed by the value Category returns; CategoryColors and Shown follow the same order.
-    /// </summary>
-    private static readonly string[] CategoryKeys = { "Victory", "DefeatTimeUp", "Abandon" };
-    private static readonly Color[] CategoryColors =
-    {
-        new Color(0.6f, 0.95f, 0.6f),
-        new Color(0.96f, 0.55f, 0.55f),
-        new Color(0.8f, 0.8f, 0.95f),
-    };
 
-    private static float _modeWidth;
-    private static float _difficultyWidth;
-    private static float _resultWidth;
     private static TextMeshProUGUI _ruler;
 
     private static RunSummary _run;
@@ -127,92 +101,28 @@ internal static partial class LogView
     private static RectTransform _summaryRow;
     private static RectTransform _statTabRow;
     private static TextMeshProUGUI _resultTitle;
-    private static readonly Dictionary<string, Sprite> PactSprites = new Dictionary<string, Sprite>();
-    private static readonly Dictionary<string, Dictionary<string, string>> PactTexts =
-        new Dictionary<string, Dictionary<string, string>>();
-    private static readonly Dictionary<string, Sprite> RedrawnPacts = new Dictionary<string, Sprite>();
-    private static readonly System.Text.RegularExpressions.Regex SummonLink =
-        new System.Text.RegularExpressions.Regex(@"<link=PACT-(\w+)>(.*?)</link>");
-    private static readonly HashSet<string> PactArtNoted = new HashSet<string>();
     private static List<MapShot> _mapShots;
     private static int _mapStep;
     private static bool _mapPlaying;
     private static float _mapPlayNext;
-    private static readonly Color32 EnchantColor = new Color32(140, 72, 212, 255);
     private static RectTransform _mapPane;
     private static RectTransform _mapContent;
     private static RectTransform _mapFrame;
     private static RectTransform _mapFrameContent;
     private static float _mapScale;
     private static Vector2 _mapPosition;
-    private static readonly Dictionary<string, int> PortalSpawnGoals =
-        new Dictionary<string, int>
-        {
-            { "Dungeon-Amethyst", 108 },
-            { "Gold-Dungeon", 108 },
-            { "Dungeon-Emerald", 108 },
-            { "Dungeon-Lapis", 108 },
-            { "Dungeon-Ruby", 108 },
-        };
-    private static int _portalMultiplier = 1;
-    private static readonly Color32[] BiomeColors =
-    {
-        new Color32(38, 45, 58, 255),
-        new Color32(54, 112, 168, 255),
-        new Color32(214, 190, 116, 255),
-        new Color32(108, 192, 86, 255),
-        new Color32(206, 96, 62, 255),
-        new Color32(88, 88, 98, 255),
-        new Color32(60, 128, 132, 255),
-        new Color32(130, 154, 170, 255),
-    };
-    private static readonly Vector2[] DirVectors =
-    {
-        new Vector2(0f, 1f), new Vector2(1f, 0f), new Vector2(0f, -1f), new Vector2(-1f, 0f),
-    };
 
     private static bool _pactBoxFolded;
     private static RectTransform _seekTrack;
     private static bool _seekDragging;
-    private static readonly int[] PlaySpeeds = { 1, 2, 5, 10, 25 };
 
-    private static readonly System.Text.RegularExpressions.Regex LinkPattern =
-        new System.Text.RegularExpressions.Regex(@"<link=(ITEM|SUMMON|BIOME|SPELL|DESC|enchant|summon)-([^>]*)>");
-    private static readonly string[] TaxResourceOrder =
-    {
-        "Gold", "Coin", "Gem", "CleanMaterial", "CloudMaterial", "GlobeMaterial", "RockMaterial", "WoodMaterial",
-    };
     private static string _taxSlotsFor;
-    private static readonly Dictionary<int, string> _taxSlots = new Dictionary<int, string>();
-    private static readonly Dictionary<string, Sprite> DialogueFaces = new Dictionary<string, Sprite>();
-    private static readonly HashSet<string> DialogueFaceMisses = new HashSet<string>();
-    private static readonly string[] TaxDialogueEffects = { "++", "<wave>", "<shake>", "\u300C" };
-    private static readonly System.Text.RegularExpressions.Regex LineBreak =
-        new System.Text.RegularExpressions.Regex(@"\n|<br\s*/?>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-    private static readonly System.Text.RegularExpressions.Regex RichTag = new System.Text.RegularExpressions.Regex(@"<.+?>");
-    private static readonly System.Text.RegularExpressions.Regex NumberOrHole =
-        new System.Text.RegularExpressions.Regex(@"\{.*?\}");
-    private static readonly System.Text.RegularExpressions.Regex AnyTag = new System.Text.RegularExpressions.Regex(@"<.*?>");
-    private static readonly HashSet<string> RichNames = new HashSet<string>
-    {
-        "color", "size", "font", "pos", "width", "indent", "space", "scale",
-        "align", "voffset", "line-height", "cspace", "mark", "margin", "line",
-        "page", "allcaps", "b", "i", "u", "s",
-    };
-    private static readonly Color StripeColor = new Color(1f, 1f, 1f, 0.06f);
-    private static readonly Color HoverColor = new Color(1f, 1f, 1f, 0.14f);
     private static RectTransform _preview;
     private static RunSummary _previewRun;
     private static HashSet<string> _hidden;
-    private static readonly HashSet<string> _patronFilter = new HashSet<string>();
-    private static readonly Dictionary<string, JObject> _previewJson = new Dictionary<string, JObject>();
     private static HashSet<string> _favorites;
-    private static readonly Color32 StarColor = new Color32(255, 210, 72, 255);
     private static int _listPage;
-    private static readonly Dictionary<int, Sprite> FigureSprites = new Dictionary<int, Sprite>();
-    private static readonly HashSet<int> FigureFailed = new HashSet<int>();
     private static bool _figureFailLogged;
-    private static readonly Dictionary<int, Sprite> HeadSprites = new Dictionary<int, Sprite>();
 
     internal static bool IsOpen => _root != null;
 

@@ -258,7 +258,7 @@ namespace MiviTor
             }
         }
 
-        private static TaxSlotData[] Slots()
+        internal static TaxSlotData[] Slots()
         {
             TaxRuntimeController c = Controller();
             if (c == null || _cachedSlotsField == null)
