@@ -62,10 +62,12 @@ namespace UnityEngine
         }
 
         public static T FindAnyObjectByType<T>() where T : Object =>
-            Live.OfType<T>().FirstOrDefault(o => !(o is Component c) || c.gameObject.activeInHierarchy);
+            Live.OfType<T>().FirstOrDefault(Active);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object =>
-            Live.OfType<T>().Where(o => inactive == FindObjectsInactive.Include || !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
+            Live.OfType<T>().Where(o => inactive == FindObjectsInactive.Include || Active(o)).ToArray();
+
+        private static bool Active(Object o) => o is Component c ? c.gameObject.activeInHierarchy : !(o is GameObject g) || g.activeInHierarchy;
     }
 
     public class GameObject : Object

@@ -31,6 +31,9 @@ internal sealed class Game : IDisposable
         foreach (string name in new[] { "_hidden", "_favorites", "_taxSlotsFor", "_sortColumn", "_sortAscending", "_listPage" })
             Set(typeof(LogView), name, null);
         Get(typeof(LogView), "_patronFilter").GetType().GetMethod("Clear").Invoke(Get(typeof(LogView), "_patronFilter"), null);
+        Utility.Localization.LocalizedTextGetter.Texts.Clear();
+        BaseSystem.Patrons.Faces.Clear();
+        GameState.WinCondition.Targets.Clear();
         BepInEx.Paths.BepInExRootPath = Path.Combine(Folder, "BepInEx");
         if (hotkey != null)
         {
@@ -45,6 +48,14 @@ internal sealed class Game : IDisposable
     {
         FieldInfo f = Field(type, name);
         f.SetValue(null, value ?? (f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null));
+    }
+
+    /// <summary>Blank art with a name, as the game's missing art is.</summary>
+    public static Sprite Art(string name, float size = 64f)
+    {
+        Sprite sprite = Sprite.Create(null, new Rect(0f, 0f, size, size), Vector2.zero, 100f);
+        sprite.name = name;
+        return sprite;
     }
 
     /// <summary>Loads the plug-in as the chainloader does and runs a first frame.</summary>

@@ -1,7 +1,7 @@
 // The host example: does what BepInEx and Unity's player loop do for the plug-in, and no more.
 // It points BepInEx and the game at a game folder, loads the plug-in as the chainloader does, runs
 // one frame for each action given on the command line (a key such as F10 or Shift+F8, click:TEXT,
-// hover:TEXT, wait:SECONDS) and prints the screen as text: the active objects of each canvas, their
+// hover:TEXT, wait:SECONDS; a TEXT that no text shows names an object or a picture, TEXT@N the N-th) and prints the screen as text: the active objects of each canvas, their
 // texts, [button] on what a click reaches and [hover] on what reacts to the pointer.
 using System;
 using System.Collections.Generic;
@@ -99,15 +99,33 @@ namespace Host
         /// <summary>Moves the pointer onto the text shown: the nearest object over it that reacts gets it.</summary>
         public static void Hover(string text) => Nearest<IPointerEnterHandler>(text).OnPointerEnter(new PointerEventData());
 
+        // The shown text, or else the shown object or picture of that name, and the nearest T over
+        // it; "TEXT@N" takes the N-th of them.
         private static T Nearest<T>(string text) where T : class
         {
-            foreach (TMP_Text shown in Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-            {
-                if (!shown.gameObject.activeInHierarchy || shown.text.Trim() != text.Trim()) continue;
-                for (Transform t = shown.transform; t != null; t = t.parent)
-                    if (t.GetComponent<T>() is T found) return found;
-            }
-            throw new InvalidOperationException("no " + typeof(T).Name + " over \"" + text + "\"");
+            int at = text.LastIndexOf('@'), skip = 0;
+            if (at > 0 && int.TryParse(text.Substring(at + 1), out skip)) { text = text.Substring(0, at); skip--; }
+            IEnumerable<Transform> texts = Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+                .Where(t => t.text.Trim() == text.Trim()).Select(t => t.transform);
+            IEnumerable<Transform> named = Shown().Where(g => g.name == text || g.GetComponent<Image>() is Image image && image.sprite != null && image.sprite.name == text).Select(g => g.transform);
+            T found = texts.Concat(named).Select(Over<T>).Where(f => f != null).Skip(skip).FirstOrDefault();
+            return found ?? throw new InvalidOperationException("no " + typeof(T).Name + " over \"" + text + "\"");
+        }
+
+        private static T Over<T>(Transform t) where T : class
+        {
+            for (; t != null; t = t.parent) if (t.GetComponent<T>() is T found) return found;
+            return null;
+        }
+
+        // A text in quotes, a picture as <sprite>, and a button as [button] beside its text or [its name].
+        private static string Describe(Transform t)
+        {
+            List<string> parts = new List<string>();
+            if (t.GetComponent<TMP_Text>() is TMP_Text text && text.text.Trim().Length > 0) parts.Add("\"" + text.text.Trim() + "\"");
+            if (t.GetComponent<Image>() is Image image && image.sprite != null) parts.Add("<" + image.sprite.name + ">");
+            if (t.GetComponent<Button>() != null) parts.Add(parts.Count > 0 && parts[0][0] == '"' ? "[button]" : "[" + t.name + "]");
+            return string.Join(" ", parts);
         }
 
         /// <summary>The screen as text: each canvas's active objects, with their texts and what reacts.</summary>
@@ -122,9 +140,8 @@ namespace Host
         private static void Print(Transform t, int depth, StringBuilder sb)
         {
             List<string> parts = new List<string>();
-            TMP_Text text = t.GetComponent<TMP_Text>();
-            if (text != null && text.text.Trim().Length > 0) parts.Add("\"" + text.text.Trim() + "\"");
-            if (t.GetComponent<Button>() != null) parts.Add("[button]");
+            string own = Describe(t);
+            if (own.Length > 0) parts.Add(own);
             if (t.GetComponent<IPointerEnterHandler>() != null) parts.Add("[hover]");
             // Leaves (cells of a row) are written on their parent's line.
             List<Transform> inner = new List<Transform>();
@@ -134,9 +151,8 @@ namespace Host
                 if (!child.gameObject.activeSelf) continue;
                 if (child.childCount == 0)
                 {
-                    TMP_Text leaf = child.GetComponent<TMP_Text>();
-                    if (leaf != null && leaf.text.Trim().Length > 0) parts.Add("\"" + leaf.text.Trim() + "\"" + (child.GetComponent<Button>() != null ? " [button]" : ""));
-                    else if (child.GetComponent<Button>() != null) parts.Add("[button]");
+                    string leaf = Describe(child);
+                    if (leaf.Length > 0) parts.Add(leaf);
                 }
                 else inner.Add(child);
             }
