@@ -31,6 +31,8 @@ internal sealed class Game : IDisposable
         foreach (string name in new[] { "_hidden", "_favorites", "_taxSlotsFor", "_sortColumn", "_sortAscending", "_listPage" })
             Set(typeof(LogView), name, null);
         Get(typeof(LogView), "_patronFilter").GetType().GetMethod("Clear").Invoke(Get(typeof(LogView), "_patronFilter"), null);
+        MiviTor.Ledger.Reset();
+        Set(typeof(MiviTor.LedgerFile), "_runStartUtc", DateTime.MinValue);
         Utility.Localization.LocalizedTextGetter.Texts.Clear();
         BaseSystem.Patrons.Faces.Clear();
         GameState.WinCondition.Targets.Clear();

@@ -76,6 +76,11 @@ internal sealed class EconomyGraphPlugin : BaseUnityPlugin
         }
     }
 
+    private void OnApplicationQuit()
+    {
+        LedgerFile.SaveRun("game quit");
+    }
+
     /// <summary>
     /// A companion file of the run: "stem + suffix" beside the run file, else the file that its
     /// writer named by the run's start in UTC, within 300 s of it.
