@@ -28,10 +28,11 @@ internal sealed class Game : IDisposable
         // What a new game session starts without.
         Set(typeof(RunData), "_index", null);
         ((System.Collections.IDictionary)Get(typeof(RunData), "Cache")).Clear();
-        foreach (string name in new[] { "_hidden", "_favorites", "_taxSlotsFor", "_sortColumn", "_sortAscending", "_listPage" })
+        foreach (string name in new[] { "_hidden", "_favorites", "_taxSlotsFor", "_sortColumn", "_sortAscending", "_listPage", "_tab", "_statTab" })
             Set(typeof(LogView), name, null);
         Get(typeof(LogView), "_patronFilter").GetType().GetMethod("Clear").Invoke(Get(typeof(LogView), "_patronFilter"), null);
         MiviTor.Ledger.Reset();
+        ((System.Collections.IList)Get(typeof(EconomyGraphPlugin), "PendingLog")).Clear();
         Set(typeof(MiviTor.LedgerFile), "_runStartUtc", DateTime.MinValue);
         Utility.Localization.LocalizedTextGetter.Texts.Clear();
         BaseSystem.Patrons.Faces.Clear();
