@@ -353,6 +353,10 @@ namespace UnityEngine
     // The renderer's immediate calls: nothing is drawn here.
     public static class GL
     {
+        public const int TRIANGLES = 4;
+        public static void Begin(int mode) { }
+        public static void Vertex3(float x, float y, float z) { }
+        public static void End() { }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
         public static void PushMatrix() { }
