@@ -106,8 +106,6 @@ namespace Tax
             _applied.Add(effect);
             _activeEffectID = effect.EffectID;
         }
-
-        public TaxEffect Applied(string effectID) => _applied.Find(e => e.EffectID == effectID);
     }
 
     // An effect that needs nothing but being applied: the services read it from the context.
@@ -190,7 +188,6 @@ namespace Tax
         private int _appliedAmount;
         protected RepaymentLoseCashPenaltyTaxEffectBase(string id) : base(id) { }
         protected abstract int Amount(TaxEffectContext context, int slotIndex);
-        public int AppliedAmount => _appliedAmount;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Apply(TaxEffectContext context, int slotIndex)

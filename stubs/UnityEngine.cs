@@ -31,8 +31,6 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
-
         public static bool operator ==(Object a, Object b)
         {
             bool an = ReferenceEquals(a, null) || a.Destroyed, bn = ReferenceEquals(b, null) || b.Destroyed;
@@ -277,12 +275,6 @@ namespace UnityEngine
 
         private static Vector2 ScreenCenter => Screen / 2f;
 
-        internal Vector2 ToScreen(Vector2 local)
-        {
-            Vector2 q = InParent() + Scale(local, new Vector2(localScale.x, localScale.y));
-            return parent is RectTransform p ? p.ToScreen(q) : q + ScreenCenter;
-        }
-
         internal Vector2 FromScreen(Vector2 screen)
         {
             Vector2 q = parent is RectTransform p ? p.FromScreen(screen) : screen - ScreenCenter;
@@ -337,8 +329,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public readonly int width, height;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
     }
