@@ -36,12 +36,9 @@ public class FigureTests
         return new Spine.Unity.SkeletonDataAsset { name = fam, Data = data };
     }
 
-    private static object Call(string method, params object[] args) =>
-        typeof(LogView).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-
     private static (bool Flip, Sprite Sprite)? Figure(int fam, int direction)
     {
-        object figure = Call("FamFigure", fam, direction);
+        object figure = Game.Call("FamFigure", fam, direction);
         if (figure == null) return null;
         return ((bool)figure.GetType().GetField("Flip").GetValue(figure), (Sprite)figure.GetType().GetField("Sprite").GetValue(figure));
     }
@@ -91,8 +88,8 @@ public class FigureTests
         Assert.Equal(new[] { 2 * 8 + 0, 2 * 8 + 1, 2 * 8 + 2, 4 * 8 + 3 }, cached.Keys.Cast<int>().OrderBy(k => k));
 
         // The head is cut around head parts only: none, no head.
-        Assert.NotNull(Call("FamHead", 2));
-        Assert.Null(Call("FamHead", 4));
+        Assert.NotNull(Game.Call("FamHead", 2));
+        Assert.Null(Game.Call("FamHead", 4));
 
         Assert.Null(Figure(3, 0)); // no skeleton loaded for it
         var late = Skeleton("Alchemist", lines: true);

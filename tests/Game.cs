@@ -26,8 +26,7 @@ internal sealed class Game : IDisposable
         BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
         new HarmonyLib.Harmony(EconomyGraphPlugin.Guid).UnpatchAll(EconomyGraphPlugin.Guid);
         // What a new game session starts without.
-        Set(typeof(RunData), "_index", null);
-        ((System.Collections.IDictionary)Get(typeof(RunData), "Cache")).Clear();
+        ForgetRuns();
         foreach (string name in new[] { "_hidden", "_favorites", "_taxSlotsFor", "_sortColumn", "_sortAscending", "_listPage", "_tab", "_statTab" })
             Set(typeof(LogView), name, null);
         Get(typeof(LogView), "_patronFilter").GetType().GetMethod("Clear").Invoke(Get(typeof(LogView), "_patronFilter"), null);
@@ -44,6 +43,17 @@ internal sealed class Game : IDisposable
             File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", EconomyGraphPlugin.Guid + ".cfg"), "[Archive]\nHotkey = " + hotkey + "\n");
         }
     }
+
+    /// <summary>What RunData holds only for a session: the summaries read and the index.</summary>
+    public static void ForgetRuns()
+    {
+        Set(typeof(RunData), "_index", null);
+        ((System.Collections.IDictionary)Get(typeof(RunData), "Cache")).Clear();
+    }
+
+    /// <summary>Calls one of LogView's own private rules.</summary>
+    public static object Call(string method, params object[] args) =>
+        typeof(LogView).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
 
     private static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
     public static object Get(Type type, string name) => Field(type, name).GetValue(null);

@@ -20,9 +20,6 @@ public class MapAndTaxTests
     private static IList LoadMap(string path) =>
         (IList)typeof(LogView).GetMethod("LoadMap", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { path });
 
-    private static object Call(string method, params object[] args) =>
-        typeof(LogView).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-
     [Fact]
     public void Every_format_version_loads_and_a_bad_file_gives_no_shots()
     {
@@ -82,8 +79,8 @@ public class MapAndTaxTests
         Assert.Contains("\"1:00 / 40:00\"", HostLoop.Screen());
         // The seek bar spans the first shot to the last; a step waits the real gap at the chosen
         // speed, within 0.2 and 0.7 s scaled by it.
-        Assert.Equal(0.5f, (float)Call("SeekPosition", 1230f), 3);
-        Assert.Equal(0.35f, (float)Call("PlayWait"), 3);
+        Assert.Equal(0.5f, (float)Game.Call("SeekPosition", 1230f), 3);
+        Assert.Equal(0.35f, (float)Game.Call("PlayWait"), 3);
         HostLoop.Do("click:Grid");
         Assert.True(EconomyGraphPlugin.ShowGrid.Value);
 

@@ -21,8 +21,7 @@ public class RunDataTests
         // The game rewrote its file; the copy keeps what was first copied.
         game.Run("a.run.json", 1, Noon, 45);
         game.Run("b.run.json", 2, Noon.AddHours(1), 10);
-        Game.Set(typeof(RunData), "_index", null);
-        ((System.Collections.IDictionary)Game.Get(typeof(RunData), "Cache")).Clear();
+        Game.ForgetRuns();
         List<RunSummary> runs = RunData.LoadAll();
         Assert.Equal(new long[] { 2, 1 }, runs.ConvertAll(r => r.Sequence));
         Assert.Equal(1800, runs[1].ElapsedSeconds);
@@ -39,12 +38,11 @@ public class RunDataTests
         string index = Path.Combine(game.Copies, "summaries.v1.json");
         File.WriteAllText(index, File.ReadAllText(index).Replace("\"Sequence\":1", "\"Sequence\":7"));
 
-        Game.Set(typeof(RunData), "_index", null);
-        ((System.Collections.IDictionary)Game.Get(typeof(RunData), "Cache")).Clear();
+        Game.ForgetRuns();
         Assert.Equal(7, RunData.LoadAll()[0].Sequence);
 
         File.AppendAllText(Path.Combine(game.Copies, "a.run.json"), "\n");
-        ((System.Collections.IDictionary)Game.Get(typeof(RunData), "Cache")).Clear();
+        ((System.Collections.IDictionary)Game.Get(typeof(RunData), "Cache")).Clear(); // the index stays
         Assert.Equal(1, RunData.LoadAll()[0].Sequence);
         Assert.Contains("\"Sequence\":1", File.ReadAllText(index));
     }

@@ -23,9 +23,6 @@ public class RunPageTests
 {
     private static readonly DateTime Start = new DateTime(2026, 11, 2, 18, 0, 0, DateTimeKind.Utc);
 
-    private static object Call(string method, params object[] args) =>
-        typeof(LogView).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-
     private static Game Page(string extra, Action<Game> companions = null)
     {
         Game game = new Game();
@@ -144,17 +141,17 @@ public class RunPageTests
     {
         using Game game = new Game();
         game.Start();
-        Assert.Equal("-12.3K", Call("Short", -12345L));
-        Assert.Equal("2.5M", Call("Short", 2500000L));
-        Assert.Equal("9,999", Call("Short", 9999L));
+        Assert.Equal("-12.3K", Game.Call("Short", -12345L));
+        Assert.Equal("2.5M", Game.Call("Short", 2500000L));
+        Assert.Equal("9,999", Game.Call("Short", 9999L));
         EconomyGraphPlugin.ShowFullNumbers.Value = true;
-        Assert.Equal("12,345", Call("Short", 12345L));
-        Assert.Equal("1.5M", Call("Compact", 1500000L));
-        Assert.Equal("-20,000", Call("Compact", -20000L));
-        Assert.Equal("62:05", Call("Clock", 3725.9));
+        Assert.Equal("12,345", Game.Call("Short", 12345L));
+        Assert.Equal("1.5M", Game.Call("Compact", 1500000L));
+        Assert.Equal("-20,000", Game.Call("Compact", -20000L));
+        Assert.Equal("62:05", Game.Call("Clock", 3725.9));
         var pact = Newtonsoft.Json.Linq.JObject.Parse("{\"acquiredAfterRepaymentCount\":3}");
-        Assert.Equal("Repayment 3", Call("PactSource", pact, null));
-        Assert.Equal("TradePact", Call("PactSource", pact, Newtonsoft.Json.Linq.JObject.Parse("{\"sourceType\":\"TradeReward\"}")));
+        Assert.Equal("Repayment 3", Game.Call("PactSource", pact, null));
+        Assert.Equal("TradePact", Game.Call("PactSource", pact, Newtonsoft.Json.Linq.JObject.Parse("{\"sourceType\":\"TradeReward\"}")));
     }
 }
 
