@@ -60,14 +60,14 @@ public class RunDataTests
             "garbage line",
             Noon.AddHours(2).AddSeconds(301).ToString("o") + "\tLate\tToo late",
         });
-        game.Run("a.run.json", 1, Noon, 30, extra: ",\"specialMissionId\":\"Custom\"");
-        game.Run("b.run.json", 2, Noon.AddHours(2), 30, extra: ",\"specialMissionId\":\"Custom\"");
-        game.Run("c.run.json", 3, Noon.AddSeconds(10), 30);
+        game.Run("a.run.json", 1, Noon, 30);
+        game.Run("b.run.json", 2, Noon.AddHours(2), 30);
+        game.Run("c.run.json", 3, Noon.AddSeconds(10), 30, extra: ",\"specialMissionId\":\"Isle\"");
 
         List<RunSummary> runs = RunData.LoadAll();
         Assert.Equal(("Near", "Close by"), (runs[2].Mission, runs[2].CustomMissionName));
-        Assert.Equal(("Custom", null), (runs[1].Mission, runs[1].CustomMissionName));
-        Assert.Null(runs[0].Mission); // a run without a mission is never matched
+        Assert.Null(runs[1].Mission);
+        Assert.Equal(("Isle", null), (runs[0].Mission, runs[0].CustomMissionName)); // a special mission keeps its own
     }
 
     [Fact]

@@ -65,8 +65,11 @@ public class StartTests
     [InlineData("Nope")]
     [InlineData("Shift+")]
     [InlineData("")]
+    [InlineData("None")]
+    [InlineData("999")]
     public void An_invalid_or_empty_hotkey_spec_gives_no_hotkey(string spec)
     {
+        Assert.Null(Hotkey.Parse(spec));
         using Game game = new Game(spec);
         game.Start();
         foreach (string key in new[] { "F10", "Shift+F8", "Escape" }) HostLoop.Do(key);

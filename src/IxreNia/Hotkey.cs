@@ -42,8 +42,9 @@ internal sealed class Hotkey
         try
         {
             // Case-insensitive, and Enum.Parse also accepts numeric strings, so "5" maps to
-            // whatever Key has value 5.
+            // whatever Key has value 5. None and numbers outside Key name no key.
             var key = (Key)Enum.Parse(typeof(Key), main, true);
+            if (key == Key.None || !Enum.IsDefined(typeof(Key), key)) return null;
             // The trimmed original text is kept for display.
             return new Hotkey(ctrl, alt, shift, key, spec.Trim());
         }

@@ -389,7 +389,7 @@ namespace IxreNia
             // The label cell takes the widest label's width, so the step buttons stay in place
             // when the speed changes.
             foreach (int speed in PlaySpeeds)
-                width = Mathf.Max(width, TextWidth(SpeedLabel(speed), IconMinCell, FontStyles.Normal));
+                width = Mathf.Max(width, TextWidth(SpeedLabel(speed), SmallFont, FontStyles.Normal));
             TextMeshProUGUI label = Cell(row, SpeedLabel(PlaySpeeds[at]), SmallFont, TextColor,
                 Mathf.Ceil(width) + 4f, false);
             label.alignment = TextAlignmentOptions.Center;

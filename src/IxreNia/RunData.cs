@@ -185,8 +185,8 @@ namespace IxreNia
         /// </summary>
         private static void ApplyCustomMission(RunSummary run)
         {
-            // Only runs that already carry a specialMissionId are matched to a marker.
-            if (string.IsNullOrEmpty(run.Mission)) return;
+            // Only runs without a specialMissionId (Mission Control's) are matched to a marker.
+            if (!string.IsNullOrEmpty(run.Mission)) return;
             try
             {
                 string file = Path.Combine(Path.Combine(BepInEx.Paths.BepInExRootPath, "LwfMissions"), "runs.tsv");
