@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace IxreNia

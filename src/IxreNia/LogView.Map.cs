@@ -1,9 +1,6 @@
 using System.Collections.Generic;
-using System.IO.Pipes;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace IxreNia

@@ -7,9 +7,7 @@ using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Utility;
 using Utility.LWFApp;
 using Utility.Localization;
 

@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Events;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using BepInEx;
-using Utility.LWFApp;
-using GameState;
 namespace IxreNia;
 
 /// <summary>

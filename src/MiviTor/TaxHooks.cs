@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using BaseSystem;
-using BepInEx;
 using Buff.Debuffs;
 using Fams;
 using HarmonyLib;
@@ -19,7 +17,6 @@ using Items.ValueCountSettings;
 using Map.MapObjects.PureClass;
 using Map.MapObjects.PureClass.FamObjects;
 using Tax;
-using UnityEngine;
 
 namespace MiviTor
 {
