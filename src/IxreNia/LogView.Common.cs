@@ -25,9 +25,9 @@ namespace IxreNia
             var glyph = box.gameObject.AddComponent<Image>();
             glyph.color = color;
             var boxLayout = box.gameObject.AddComponent<LayoutElement>();
-            boxLayout.minWidth = IconMinCell;
-            boxLayout.preferredWidth = IconMinCell;
-            boxLayout.preferredHeight = IconMinCell;
+            boxLayout.minWidth = 20f;
+            boxLayout.preferredWidth = 20f;
+            boxLayout.preferredHeight = 20f;
 
             if (!shown)
             {
@@ -174,7 +174,7 @@ namespace IxreNia
             content.offsetMin = Vector2.zero;
             content.offsetMax = Vector2.zero;
             VerticalLayoutGroup group = content.gameObject.AddComponent<VerticalLayoutGroup>();
-            group.padding = new RectOffset(PactBoxRows, PactBoxRows, 8, 8);
+            group.padding = new RectOffset(12, 12, 8, 8);
             group.spacing = 2f;
             group.childControlWidth = true;
             group.childControlHeight = true;
@@ -226,7 +226,7 @@ namespace IxreNia
 
             HideButton(row, run, hidden);
 
-            Cell(row, "#" + run.Sequence, Font, DimColor, 90f, false);
+            Cell(row, "#" + run.Sequence, Font, DimColor, NumberColumn, false);
             Cell(row, RunName(run), Font, TextColor, _modeWidth, false);
             Cell(row, DifficultyName(run.Difficulty), Font, TextColor, _difficultyWidth, false);
             Cell(row, ResultText(run), Font, ResultColor(run), _resultWidth, false);
@@ -819,7 +819,7 @@ namespace IxreNia
             RectTransform allottedArea = (RectTransform)_detailScroll.transform;
             // With no chart the lane widens from a right inset of 836 to 24. Statistics keeps 44
             // more units at the top, where _statTabRow is shown.
-            allottedArea.offsetMax = new Vector2(chart ? -836f : -24f, statistics ? -204f : -160f);
+            allottedArea.offsetMax = new Vector2(chart ? -836f : -24f, statistics ? -StatTop : -ContentTop);
 
             Clear(_detail);
             // A failure while building one tab is logged and leaves that tab empty instead of

@@ -42,7 +42,7 @@ namespace IxreNia
                 image.preserveAspect = true;
                 // The filter holds at most three patrons. With three chosen, every other mark is
                 // dimmed further and takes no click.
-                bool sole = !selected && _patronFilter.Count >= 3; // three set already, a fourth cannot be added
+                bool sole = !selected && _patronFilter.Count >= MaxPatronFilter; // three set already, a fourth cannot be added
                 // Full alpha when this mark is chosen or no filter is set. 0.3 when other marks
                 // are chosen, 0.12 when the filter is full.
                 image.color = new Color(1f, 1f, 1f, selected || _patronFilter.Count == 0 ? 1f : (sole ? 0.12f : 0.3f));
@@ -334,13 +334,13 @@ namespace IxreNia
             _preview.pivot = new Vector2(1f, 0.5f);
             // This gives a pane 640 wide, 24 from the right and bottom edges and 150 below the
             // top.
-            _preview.offsetMin = new Vector2(-664f, 24f); _preview.offsetMax = new Vector2(-24f, -150f);
+            _preview.offsetMin = new Vector2(-PreviewWidth - 24f, 24f); _preview.offsetMax = new Vector2(-24f, -150f);
             var backing = _preview.gameObject.AddComponent<Image>();
             backing.color = new Color(1f, 1f, 1f, 0.04f);
             backing.raycastTarget = false;
             _preview.gameObject.AddComponent<RectMask2D>(); // content too tall for it cannot climb into the heading
             var column = _preview.gameObject.AddComponent<VerticalLayoutGroup>();
-            column.padding = new RectOffset(PactBoxRows, PactBoxRows, 10, 10);
+            column.padding = new RectOffset(12, 12, 10, 10);
             column.spacing = 4;
             column.childControlWidth = true; column.childControlHeight = true;
             column.childForceExpandWidth = true; column.childForceExpandHeight = false;
@@ -420,8 +420,8 @@ namespace IxreNia
                 {
                     PreviewHead(Message("StatsTabCraft"));
                     RectTransform craftRow = null;
-                    // At most PactBoxRows chips are shown, four to a row.
-                    for (int i = 0; i < crafts.Count && i < PactBoxRows; i++)
+                    // At most 12 chips are shown, four to a row.
+                    for (int i = 0; i < crafts.Count && i < 12; i++)
                     {
                         if (i % 4 == 0) craftRow = Row(_preview, 50);
                         string crafter = RunData.Str(crafts[i], "crafterKind");

@@ -219,11 +219,10 @@ namespace IxreNia
                 if (_mapFrameContent != null) Clear(_mapFrameContent);
                 return;
             }
-            float cell = 28f;
-            // Each land spans SmallFont tiles of 28 units. Three lands across give a width of 3 *
-            // SmallFont * 28.
-            float w = (maxX - minX + 1) * SmallFont * cell;
-            float h = (maxY - minY + 1) * SmallFont * cell;
+            float cell = CellSize;
+            // Each land spans 20 tiles of 28 units. Three lands across give a width of 3 * 20 * 28.
+            float w = (maxX - minX + 1) * 20 * cell;
+            float h = (maxY - minY + 1) * 20 * cell;
             var frame = _mapFrame;
             var root = _mapFrameContent;
             ScrollRect scroll;
@@ -272,9 +271,9 @@ namespace IxreNia
                 var color = land.Biome >= 0 && land.Biome < BiomeColors.Length ? BiomeColors[land.Biome]
                     : new Color32(80, 80, 80, 255);
                 // Y is flipped so that the largest land Y draws at the top.
-                float x = (land.X - minX) * SmallFont * cell, y = (maxY - land.Y) * SmallFont * cell;
-                mBase.Quad(x, y, IconMinCell * cell, IconMinCell * cell, new Color32(0, 0, 0, 255));
-                mBase.Quad(x + 2f, y + 2f, IconMinCell * cell - 4f, IconMinCell * cell - 4f, color);
+                float x = (land.X - minX) * 20 * cell, y = (maxY - land.Y) * 20 * cell;
+                mBase.Quad(x, y, 20 * cell, 20 * cell, new Color32(0, 0, 0, 255));
+                mBase.Quad(x + 2f, y + 2f, 20 * cell - 4f, 20 * cell - 4f, color);
                 // The centres are expressed relative to the content's centred pivot, with y
                 // pointing up.
                 landCenters.Add(new Vector2(x + 10f * cell - w * 0.5f, h * 0.5f - (y + 10f * cell)));
@@ -283,10 +282,10 @@ namespace IxreNia
                     var line = new Color32(0, 0, 0, 56);
                     // Only interior lines are drawn. The black outline quad already forms the land
                     // border.
-                    for (int d = 1; d < SmallFont; d++)
+                    for (int d = 1; d < 20; d++)
                     {
-                        mGrid.Quad(x + d * cell - 0.5f, y + 2f, 1f, IconMinCell * cell - 4f, line);
-                        mGrid.Quad(x + 2f, y + d * cell - 0.5f, IconMinCell * cell - 4f, 1f, line);
+                        mGrid.Quad(x + d * cell - 0.5f, y + 2f, 1f, 20 * cell - 4f, line);
+                        mGrid.Quad(x + 2f, y + d * cell - 0.5f, 20 * cell - 4f, 1f, line);
                     }
                 }
             }
@@ -317,10 +316,10 @@ namespace IxreNia
                 for (int k = 0; k < o.Cells.Count; k++)
                 {
                     byCell[o.Cells[k]] = o;
-                    // Object cells are in tile units, SmallFont tiles per land, so the land origin
+                    // Object cells are in tile units, 20 tiles per land, so the land origin
                     // is scaled to match.
-                    float x = (o.Cells[k].x - minX * SmallFont) * cell;
-                    float y = (maxY * SmallFont + TaxSubFont - o.Cells[k].y) * cell;
+                    float x = (o.Cells[k].x - minX * 20) * cell;
+                    float y = (maxY * 20 + 19 - o.Cells[k].y) * cell;
                     if (belt)
                     {
                         mBase.Quad(x + 2f, y + 2f, cell - 4f, cell - 4f, mgm ? mgmBelt : beltColor);
@@ -351,7 +350,7 @@ namespace IxreNia
                     }
                     else if (o.Fam > 0)
                     {
-                        bool disc = o.Fam < PageSize;
+                        bool disc = o.Fam < 100;
                         if (disc) FamDisc(mSym, x, y, cell, FamColor(o.Fam));
                         else mSym.Quad(x + 2f, y + 2f, cell - 4f, cell - 4f, FamColor(o.Fam));
                         // Families 103 and 104 skip FamFigure and instead rotate their sprite by
@@ -370,15 +369,15 @@ namespace IxreNia
                 {
                     for (int k = 0; k < o.Cells.Count; k++)
                     {
-                        float x = (o.Cells[k].x - minX * SmallFont) * cell;
-                        float y = (maxY * SmallFont + TaxSubFont - o.Cells[k].y) * cell;
+                        float x = (o.Cells[k].x - minX * 20) * cell;
+                        float y = (maxY * 20 + 19 - o.Cells[k].y) * cell;
                         mOver.Frame(x + 1f, y + 1f, cell - 2f, cell - 2f, 4f, EnchantColor);
                     }
                 }
                 // Objects without cells have no anchor, so the recipe, badge, count and link are
                 // skipped. The first cell serves as the anchor.
                 if (o.Cells.Count == 0) continue;
-                float ax = (o.Cells[0].x - minX * SmallFont) * cell, ay = (maxY * SmallFont + TaxSubFont - o.Cells[0].y) * cell;
+                float ax = (o.Cells[0].x - minX * 20) * cell, ay = (maxY * 20 + 19 - o.Cells[0].y) * cell;
                 if (!string.IsNullOrEmpty(o.Recipe))
                 {
                     var recipeSprite = RecipeSprite(o.Recipe);
@@ -419,8 +418,8 @@ namespace IxreNia
                 if (o.HasLink)
                 {
                     var from = new Vector2(ax + cell * 0.5f, ay + cell * 0.5f);
-                    var to = new Vector2((o.Link.x - minX * SmallFont) * cell + cell * 0.5f,
-                        (maxY * SmallFont + TaxSubFont - o.Link.y) * cell + cell * 0.5f);
+                    var to = new Vector2((o.Link.x - minX * 20) * cell + cell * 0.5f,
+                        (maxY * 20 + 19 - o.Link.y) * cell + cell * 0.5f);
                     mOver.Line(from, to, 3f, new Color32(235, 235, 245, 200));
                 }
             }
@@ -480,8 +479,8 @@ namespace IxreNia
             hover.Content = root;
             hover.Step = step => StepMap(step);
             hover.Cell = cell;
-            hover.OriginX = minX * SmallFont;
-            hover.TopY = maxY * SmallFont + TaxSubFont;
+            hover.OriginX = minX * 20;
+            hover.TopY = maxY * 20 + 19;
             hover.Show = (x, y) =>
             {
                 // An x of int.MinValue means no cell is under the pointer.

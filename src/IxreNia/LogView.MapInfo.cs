@@ -248,7 +248,7 @@ namespace IxreNia
                 Sprite dIcon = InfoSprite(demand.Id);
                 if (dIcon != null)
                 {
-                    Icon(row, dIcon, 26);
+                    Icon(row, dIcon, InfoIcon);
                 }
                 else
                 {
@@ -271,7 +271,7 @@ namespace IxreNia
                     Sprite dIcon = InfoSprite(dm.Groups[1].Value);
                     if (dIcon != null)
                     {
-                        Icon(row, dIcon, 26);
+                        Icon(row, dIcon, InfoIcon);
                     }
                     else
                     {
@@ -322,7 +322,7 @@ namespace IxreNia
                     Cell(t, label, InfoFont, DimColor);
                     Gap(t, 6f);
                 }
-                Icon(t, InfoSprite(rate.Id), 26);
+                Icon(t, InfoSprite(rate.Id), InfoIcon);
                 // Rates below 1 keep three decimals so small rates stay readable. For example,
                 // 0.125 shows as "0.125" where "0.##" would give "0.13", and 12.5 shows as "12.5".
                 string psv = rate.PerSec >= 1f ? rate.PerSec.ToString("0.##") : rate.PerSec.ToString("0.###");
@@ -368,7 +368,6 @@ namespace IxreNia
             string tail, MapObj recorded)
         {
             const int rrRow = 32;
-            const int tinyIcon = 26;
             RecipeDefinition recipe = null;
             // A lookup that throws is treated as an unknown recipe.
             try
@@ -417,7 +416,7 @@ namespace IxreNia
                         continue;
                     }
                     nIng++;
-                    Icon(row, InfoSprite(recorded.RecipeIngredients[ii].Key), tinyIcon);
+                    Icon(row, InfoSprite(recorded.RecipeIngredients[ii].Key), InfoIcon);
                     Cell(row, "x" + recorded.RecipeIngredients[ii].Value.ToString("N0"), InfoFont, TextColor);
                     Gap(row, 4f);
                 }
@@ -425,7 +424,7 @@ namespace IxreNia
                 {
                     RecipeArrow(row);
                 }
-                Icon(row, InfoSprite(recorded.RecipeResult), tinyIcon);
+                Icon(row, InfoSprite(recorded.RecipeResult), InfoIcon);
                 Cell(row, "x" + recorded.RecipeResultCount.ToString("N0"), InfoFont,
                     TextColor);
                 // The duration starts from the recorded RecipeTime. It is replaced by the first
@@ -486,7 +485,7 @@ namespace IxreNia
                         continue;
                     }
                     nIng++;
-                    Icon(row, InfoSprite(ing.Key), tinyIcon);
+                    Icon(row, InfoSprite(ing.Key), InfoIcon);
                     Cell(row, "x" + ing.Count.ToString("N0"), InfoFont, TextColor);
                     Gap(row, 4f);
                 }
@@ -494,7 +493,7 @@ namespace IxreNia
                 {
                     RecipeArrow(row);
                 }
-                Icon(row, InfoSprite(recipe.Result.Key), tinyIcon);
+                Icon(row, InfoSprite(recipe.Result.Key), InfoIcon);
                 Cell(row, "x" + recipe.Result.Count.ToString("N0"), InfoFont, TextColor);
             }
             if (tail != null)
@@ -522,13 +521,13 @@ namespace IxreNia
             if (o.Name == "TradePact")
             {
                 Cell(row, Message("Pact") + " :", InfoFont, TextColor);
-                Icon(row, PactSprite(o.Reward), 26);
+                Icon(row, PactSprite(o.Reward), InfoIcon);
                 Cell(row, PactName(o.Reward), InfoFont, TextColor);
                 return;
             }
             string pget = Safe(delegate { return LocalizedTextGetter.GetPactData("Get"); }, ">");
             Cell(row, pget + " :", InfoFont, TextColor);
-            Icon(row, InfoSprite(o.Reward), 26);
+            Icon(row, InfoSprite(o.Reward), InfoIcon);
             // The amount is appended only when it is positive.
             Cell(row, AnyName(o.Reward) + (o.RewardCount > 0
                 ? " x" + o.RewardCount.ToString("N0")

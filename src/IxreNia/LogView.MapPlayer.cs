@@ -61,7 +61,7 @@ namespace IxreNia
             box.pivot = Vector2.one;
             box.anchoredPosition = new Vector2(-12f, -48f);
             // The height is left to the content size fitter.
-            box.sizeDelta = new Vector2(_pactBoxFolded ? CraftItemWidth : 400f, 0f);
+            box.sizeDelta = new Vector2(_pactBoxFolded ? 250f : 400f, 0f);
             box.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.85f);
             VerticalLayoutGroup boxLayout = box.gameObject.AddComponent<VerticalLayoutGroup>();
             boxLayout.padding = new RectOffset(12, 8, 6, 6);
@@ -186,7 +186,7 @@ namespace IxreNia
                 });
             }
             // the list opens with a few rows past the current one in view
-            float openAt = Mathf.Min(pacts.Count, taken + 4) * 38f;
+            float openAt = Mathf.Min(pacts.Count, taken + PactBoxAhead) * 38f;
             float maxScroll = Mathf.Max(0f, pacts.Count * 38f - viewHeight);
             // The layout is rebuilt now so the list has its full height before the offset is set.
             LayoutRebuilder.ForceRebuildLayoutImmediate(box);
@@ -235,12 +235,12 @@ namespace IxreNia
         {
             MapShot shot = _mapShots[_mapStep];
             float total = PlayTotal();
-            RectTransform row = Row(_mapPane, PreviewIcon);
+            RectTransform row = Row(_mapPane, 52);
             row.anchorMin = new Vector2(0.5f, 0f);
             row.anchorMax = new Vector2(0.5f, 0f);
             row.pivot = new Vector2(0.5f, 0f);
             row.anchoredPosition = new Vector2(0f, 12f);
-            row.sizeDelta = new Vector2(0f, PreviewIcon);
+            row.sizeDelta = new Vector2(0f, 52f);
             row.gameObject.AddComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
             row.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.88f);
             // This reuses the row's own horizontal layout group rather than adding one.
@@ -379,9 +379,9 @@ namespace IxreNia
         static void SpeedButton(RectTransform row)
         {
             int at = System.Array.IndexOf(PlaySpeeds, EconomyGraphPlugin.PlaybackSpeed.Value);
-            // A configured speed not in the list falls back to the PageSize entry.
+            // A configured speed not in the list falls back to the 100 entry.
             if (at < 0)
-                at = System.Array.IndexOf(PlaySpeeds, PageSize);
+                at = System.Array.IndexOf(PlaySpeeds, 100);
             SpeedStep(row, at, -1);
             float width = 0f;
             // The label cell takes the widest label's width, so the step buttons stay in place

@@ -107,22 +107,22 @@ namespace IxreNia
             public List<MapLand> Lands = new List<MapLand>();
             public List<MapObj> Objs = new List<MapObj>();
         }
-        internal static readonly Color32 EnchantColor = new Color32(255, (byte)HeadSize, 176, 255);
+        internal static readonly Color32 EnchantColor = new Color32(255, 96, 176, 255);
         private static readonly Dictionary<string, int> PortalSpawnGoals = new Dictionary<string, int>();
         private static int _portalMultiplier = 3;
 
         // indexed by biome
         private static readonly Color32[] BiomeColors =
         {
-            new Color32(58, 92, 60, 255), new Color32(70, 120, 130, 255), new Color32(110, (byte)PageSize, 90, 255),
-            new Color32((byte)HeadSize, 122, 62, 255), new Color32(70, 84, 74, 255), new Color32(120, 136, 140, 255),
+            new Color32(58, 92, 60, 255), new Color32(70, 120, 130, 255), new Color32(110, 100, 90, 255),
+            new Color32(96, 122, 62, 255), new Color32(70, 84, 74, 255), new Color32(120, 136, 140, 255),
             new Color32(120, 62, 50, 255)
         };
         /// <summary>
         /// Index order is -x, -y, +x, +y in map space, where y grows downward.
         /// </summary>
         private static readonly Vector2[] DirVectors = { new Vector2(-1, 0), new Vector2(0, -1), new Vector2(1, 0), new Vector2(0, 1) };
-        private static readonly int[] PlaySpeeds = { 25, 50, PageSize, 200, 400 };
+        private static readonly int[] PlaySpeeds = { 25, 50, 100, 200, 400 };
 
         /// <summary>
         /// Singleline lets link text span line breaks. The lazy match stops at the first closing
@@ -205,7 +205,7 @@ namespace IxreNia
         {
             // The pose is scaled to 128 px tall. Example: width 50 and height 200 give scale 0.64
             // and a 32 px wide texture. The 0.001 floor avoids dividing by zero for an empty pose.
-            float scale = 128f / Mathf.Max(0.001f, pose.Height);
+            float scale = FigureHeight / Mathf.Max(0.001f, pose.Height);
             int width = Mathf.Max(1, Mathf.CeilToInt(pose.Width * scale));
             int height = FigureHeight;
             RenderTexture rt = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);

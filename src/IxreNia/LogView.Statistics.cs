@@ -86,7 +86,7 @@ namespace IxreNia
             tint.a = active ? 0.3f : usable ? 0.1f : 0.04f;
             face.color = tint;
             HorizontalLayoutGroup group = tab.gameObject.AddComponent<HorizontalLayoutGroup>();
-            group.padding = new RectOffset(InfoFont, InfoFont, 0, 0);
+            group.padding = new RectOffset(18, 18, 0, 0);
             group.childControlWidth = true;
             group.childControlHeight = true;
             group.childForceExpandWidth = false;
@@ -223,7 +223,7 @@ namespace IxreNia
             Image image = face.gameObject.AddComponent<Image>();
             image.color = selected ? HeadColor : LWFColors.BLACK_COLOR;
             HorizontalLayoutGroup group = face.gameObject.AddComponent<HorizontalLayoutGroup>();
-            group.padding = new RectOffset(PactBoxRows, PactBoxRows, 0, 0);
+            group.padding = new RectOffset(12, 12, 0, 0);
             group.childControlWidth = true;
             group.childControlHeight = true;
             group.childForceExpandWidth = false;
@@ -374,7 +374,7 @@ namespace IxreNia
             background.color = new Color(1f, 1f, 1f, 0.08f);
             background.raycastTarget = false;
             HorizontalLayoutGroup group = card.gameObject.AddComponent<HorizontalLayoutGroup>();
-            group.padding = new RectOffset(10, PactBoxRows, 0, 0);
+            group.padding = new RectOffset(10, 12, 0, 0);
             group.spacing = 6f;
             group.childControlWidth = true;
             group.childControlHeight = true;
@@ -434,7 +434,7 @@ namespace IxreNia
             }
             RectTransform header = Row(_detail, RowHeight);
             // The same 30px that each row's icon takes, so headings sit over their columns.
-            Gap(header, 30f); // the icon column's width over the heading
+            Gap(header, IconSize); // the icon column's width over the heading
             Cell(header, Message("Resources"), SmallFont, DimColor, -1f, false);
             Cell(header, Message("StatsColumnAdd"), SmallFont, DimColor, NumberWidth, true);
             Cell(header, Message("StatsColumnConsume"), SmallFont, DimColor, NumberWidth, true);
@@ -461,7 +461,7 @@ namespace IxreNia
                 return;
             }
             RectTransform header = Row(_detail, RowHeight);
-            Gap(header, 30f); // the icon column's width over the heading
+            Gap(header, IconSize); // the icon column's width over the heading
             Cell(header, Message("StatsColumnItem"), SmallFont, DimColor, -1f, false);
             Cell(header, Message("StatsColumnProduction"), SmallFont, DimColor, NumberWidth, true);
             Cell(header, Message("Deliver"), SmallFont, DimColor, NumberWidth, true);
@@ -499,7 +499,7 @@ namespace IxreNia
                 return;
             }
             RectTransform header = Row(_detail, RowHeight);
-            Gap(header, 30f); // the icon column's width over the heading
+            Gap(header, IconSize); // the icon column's width over the heading
             Flex(header);
             Cell(header, Message("StatsColumnPlacedCount"), SmallFont, DimColor, NumberWidth, true);
             for (int i = 0; i < counts.Count; i++)
@@ -583,13 +583,13 @@ namespace IxreNia
                     Icon(head, CrafterHead(kind) ?? CrafterSprite(kind), RowHeight);
                     Cell(head, CrafterName(kind), 24, HeadColor, 0f, false);
                     RectTransform info = Row(_detail, 32);
-                    Cell(info, Message("StatsColumnPlacedCount"), InfoFont, DimColor, 90f, true);
+                    Cell(info, Message("StatsColumnPlacedCount"), InfoFont, DimColor, CraftCountWidth, true);
                     Gap(info, 16f);
                     Cell(info, Message("StatsColumnItem"), InfoFont, DimColor, 392f, false);
                     Cell(info, Message("FamRecipeCurrent"), InfoFont, DimColor, CraftRecipeWidth, false);
                     // The speed header shows "/s" or "s" to match the chosen mode.
-                    Cell(info, perSecond ? "/" + sec : sec, InfoFont, DimColor, 90f, true);
-                    Cell(info, Message("StatsColumnProduction"), InfoFont, DimColor, 120f, true);
+                    Cell(info, perSecond ? "/" + sec : sec, InfoFont, DimColor, CraftTimeWidth, true);
+                    Cell(info, Message("StatsColumnProduction"), InfoFont, DimColor, CraftTotalWidth, true);
                     for (int i = 0; i < books.Count; i++)
                     {
                         JObject row = books[i];
@@ -597,12 +597,12 @@ namespace IxreNia
                         string resultId = RunData.Str(result, "id");
                         RectTransform line = Row(_detail, RowHeight);
                         Cell(line, working[kind + "/" + RunData.Str(row, "id")].ToString("N0"),
-                            Font, TextColor, 90f, true);
+                            Font, TextColor, CraftCountWidth, true);
                         Gap(line, 16f);
                         Icon(line, AnySprite(resultId), IconSize);
                         Cell(line, AnyName(resultId), SmallFont, TextColor, CraftItemWidth, false);
                         Cell(line, "x" + Compact(RunData.Long(result, "count")),
-                            SmallFont, TextColor, 96f, false);
+                            SmallFont, TextColor, CraftYieldWidth, false);
                         // The ingredients in a fixed-width strip of their own,
                         // its padding zeroed.
                         RectTransform follow = Row(line, RowHeight);
@@ -626,7 +626,7 @@ namespace IxreNia
                             }
                             Icon(follow, AnySprite(ingredientId), IconSize);
                             Cell(follow, "x" + Compact(RunData.Long(increase, "count")),
-                                SmallFont, TextColor, 96f, false);
+                                SmallFont, TextColor, CraftIngredientWidth, false);
                         }
                         double seconds = RunData.Num(row, "time");
                         // Per-second mode divides the result count by the craft time, e.g. 2 items
@@ -635,10 +635,10 @@ namespace IxreNia
                         string speed = perSecond
                             ? (seconds > 0 ? (RunData.Long(result, "count") / seconds).ToString("0.##") : "-")
                             : seconds.ToString("0.##");
-                        Cell(line, speed, SmallFont, TextColor, 90f, true);
+                        Cell(line, speed, SmallFont, TextColor, CraftTimeWidth, true);
                         // A missing "made" shows "-" so it reads differently from a real zero.
                         Cell(line, RunData.Has(row, "made") ? RunData.Long(row, "made").ToString("N0") : "-",
-                            SmallFont, TextColor, 120f, true);
+                            SmallFont, TextColor, CraftTotalWidth, true);
                     }
                 }
             }

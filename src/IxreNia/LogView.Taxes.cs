@@ -42,10 +42,10 @@ namespace IxreNia
                     Sprite face = TaxDialogueFace(effect, loss.Patron);
                     int faceSize = IconSize;
                     // Only a dialogue face sizes the row. Its height is clamped to
-                    // 64..FigureHeight, plus 8 for padding; plain patron icons keep IconSize.
+                    // 64..128, plus 8 for padding; plain patron icons keep IconSize.
                     if (face != null && DialogueFaces.ContainsValue(face))
                     {
-                        faceSize = Mathf.Clamp(Mathf.RoundToInt(face.rect.height), 64, FigureHeight);
+                        faceSize = Mathf.Clamp(Mathf.RoundToInt(face.rect.height), 64, 128);
                         var hold = head.GetComponent<LayoutElement>();
                         hold.minHeight = faceSize + 8f; hold.preferredHeight = faceSize + 8f;
                     }
@@ -58,11 +58,11 @@ namespace IxreNia
                 var detailRows = new List<GameObject>();
                 for (int i = 0; i < loss.Items.Count; i++)
                 {
-                    var sub = TaxSubRow(); Icon(sub, AnySprite(loss.Items[i].Id), 26);
+                    var sub = TaxSubRow(); Icon(sub, AnySprite(loss.Items[i].Id), TaxSubIcon);
                     Cell(sub, "x" + loss.Items[i].Count.ToString("N0"), TaxSubFont, TextColor, 0f, false);
                     Cell(sub, AnyName(loss.Items[i].Id), TaxSubFont, DimColor, 0f, false); Flex(sub);
                     TaxOtherResources(sub, loss.Items[i].Resources, payTag);
-                    TaxNumber(sub, AnySprite(payTag), "-" + Amount(loss.Items[i].Resources, payTag).ToString("N0"), TaxSubFont, 26, TextColor);
+                    TaxNumber(sub, AnySprite(payTag), "-" + Amount(loss.Items[i].Resources, payTag).ToString("N0"), TaxSubFont, TaxSubIcon, TextColor);
                     Gap(sub, TaxRightPad); detailRows.Add(sub.gameObject);
                 }
                 // With two or fewer resources, non-pay resources get their own rows under the
@@ -73,21 +73,21 @@ namespace IxreNia
                     {
                         if (tag == payTag) continue;
                         var resources = new Dictionary<string, int> { { tag, loss.Resources[tag] } };
-                        var row = TaxSubRow(); Icon(row, AnySprite(tag), 26);
+                        var row = TaxSubRow(); Icon(row, AnySprite(tag), TaxSubIcon);
                         Cell(row, "x" + loss.Resources[tag].ToString("N0"), TaxSubFont, TextColor, 0f, false);
                         Cell(row, AnyName(tag), TaxSubFont, DimColor, 0f, false); Flex(row);
                         TaxOtherResources(row, resources, payTag);
-                        TaxNumber(row, AnySprite(payTag), "-", TaxSubFont, 26, DimColor);
+                        TaxNumber(row, AnySprite(payTag), "-", TaxSubFont, TaxSubIcon, DimColor);
                         Gap(row, TaxRightPad); detailRows.Add(row.gameObject);
                     }
                 }
                 foreach (KeyValuePair<string, int> tag in loss.Tags)
                 {
-                    var row = TaxSubRow(); Icon(row, AnySprite(tag.Key), 26);
+                    var row = TaxSubRow(); Icon(row, AnySprite(tag.Key), TaxSubIcon);
                     Cell(row, "x" + tag.Value.ToString("N0"), TaxSubFont, TextColor, 0f, false);
                     Cell(row, AnyName(tag.Key), TaxSubFont, DimColor, 0f, false); Flex(row);
                     TaxOtherResources(row, null, payTag);
-                    TaxNumber(row, AnySprite(payTag), "-", TaxSubFont, 26, DimColor);
+                    TaxNumber(row, AnySprite(payTag), "-", TaxSubFont, TaxSubIcon, DimColor);
                     Gap(row, TaxRightPad); detailRows.Add(row.gameObject);
                 }
                 // With more than two resources, every resource gets its own row, because
@@ -97,7 +97,7 @@ namespace IxreNia
                     foreach (string tag in TaxResourceList(loss))
                     {
                         var row = TaxSubRow(); Cell(row, AnyName(tag), TaxSubFont, DimColor, 0f, false); Flex(row);
-                        TaxNumber(row, AnySprite(tag), "-" + loss.Resources[tag].ToString("N0"), TaxSubFont, 26, LoseColor);
+                        TaxNumber(row, AnySprite(tag), "-" + loss.Resources[tag].ToString("N0"), TaxSubFont, TaxSubIcon, LoseColor);
                         Gap(row, TaxRightPad); detailRows.Add(row.gameObject);
                     }
                 }
@@ -139,7 +139,7 @@ namespace IxreNia
         }
         static bool TaxResourcesInBreakdown(TaxLoss loss)
         {
-            return loss.Resources.Count > 2;
+            return loss.Resources.Count > TaxResourceSlots;
         }
         static List<string> TaxResourceList(TaxLoss loss)
         {
@@ -157,20 +157,20 @@ namespace IxreNia
         static void TaxOtherResources(RectTransform row, Dictionary<string, int> resources, string payTag)
         {
             int shown = 0;
-            for (int i = 0; resources != null && i < TaxResourceOrder.Length && shown < 2; i++)
+            for (int i = 0; resources != null && i < TaxResourceOrder.Length && shown < TaxResourceSlots; i++)
             {
                 string tag = TaxResourceOrder[i];
                 if (tag == payTag) continue;
                 int amount = Amount(resources, tag);
-                if (amount != 0) { TaxNumber(row, AnySprite(tag), "-" + amount.ToString("N0"), TaxSubFont, 26, DimColor); shown++; }
+                if (amount != 0) { TaxNumber(row, AnySprite(tag), "-" + amount.ToString("N0"), TaxSubFont, TaxSubIcon, DimColor); shown++; }
             }
             // Each unused column of the two is filled with a gap so the pay column stays aligned
             // across rows. Null resources leave both columns empty.
-            for (int i = shown; i < 2; i++) Gap(row, 154f);
+            for (int i = shown; i < TaxResourceSlots; i++) Gap(row, 154f);
         }
         static void TaxNumber(RectTransform row, Sprite sprite, string value, int font, int icon, Color color)
         {
-            Icon(row, sprite, icon); Cell(row, value, font, color, 120f, true);
+            Icon(row, sprite, icon); Cell(row, value, font, color, TaxNumberWidth, true);
         }
         static void TaxSeparator()
         {

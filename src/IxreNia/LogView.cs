@@ -214,7 +214,7 @@ internal static partial class LogView
         titleRect.anchorMax = new Vector2(0f, 1f);
         titleRect.pivot = new Vector2(0f, 1f);
         titleRect.anchoredPosition = new Vector2(28f, -16f);
-        titleRect.sizeDelta = new Vector2(GraphHeight, 44f);
+        titleRect.sizeDelta = new Vector2(600f, 44f);
         title.overflowMode = TextOverflowModes.Overflow;
         _title = title.gameObject;
 
@@ -245,11 +245,11 @@ internal static partial class LogView
         closeButton.targetGraphic = close;
         closeButton.onClick.AddListener(() => Close());
         _filterRow = Row(panel, RowHeight);
-        PlaceAbove(_filterRow, 72f, PactBoxRows);
+        PlaceAbove(_filterRow, 72f, 12);
         _filterRow.GetComponent<HorizontalLayoutGroup>().spacing = 4f;
 
         _headRow = Row(panel, 32);
-        PlaceAbove(_headRow, 116f, InfoFont);
+        PlaceAbove(_headRow, 116f, 18);
 
         ScrollRect scrollRect;
         _list = Scroll(panel, out scrollRect);
@@ -268,10 +268,10 @@ internal static partial class LogView
         _graphArea = Rect("GraphArea", panel);
         _graphArea.anchorMin = new Vector2(0f, 1f);
         _graphArea.anchorMax = new Vector2(1f, 1f);
-        // Spans from x 988 to 24 short of the right edge, and from 204 to 804 below the top. That
-        // makes it 600 high, the value of GraphHeight.
-        _graphArea.offsetMin = new Vector2(GraphLeft, -804f);
-        _graphArea.offsetMax = new Vector2(-24f, -204f);
+        // Spans from x 988 to 24 short of the right edge, and GraphHeight (600) down from StatTop
+        // (204), beside the statistics.
+        _graphArea.offsetMin = new Vector2(GraphLeft, -(StatTop + GraphHeight));
+        _graphArea.offsetMax = new Vector2(-24f, -StatTop);
         _graphArea.gameObject.SetActive(false);
 
         _resultTitle = NewText(panel, "", 34, HeadColor);
@@ -298,7 +298,7 @@ internal static partial class LogView
         _mapPane.anchorMin = new Vector2(0f, 0f);
         _mapPane.anchorMax = new Vector2(1f, 1f);
         _mapPane.offsetMin = new Vector2(24f, 24f);
-        _mapPane.offsetMax = new Vector2(-24f, -160f);
+        _mapPane.offsetMax = new Vector2(-24f, -ContentTop);
         _mapPane.gameObject.SetActive(false);
 
         _detail = Scroll(panel, out _detailScroll);
@@ -306,7 +306,7 @@ internal static partial class LogView
         detailRect.anchorMin = new Vector2(0f, 0f);
         detailRect.anchorMax = new Vector2(1f, 1f);
         detailRect.offsetMin = new Vector2(24f, 24f);
-        detailRect.offsetMax = new Vector2(-24f, -160f);
+        detailRect.offsetMax = new Vector2(-24f, -ContentTop);
 
         // _runs must be set and its targets filled before RefreshList, which measures, filters and
         // sorts from it.
@@ -428,7 +428,7 @@ internal static partial class LogView
         AddPatronFilters();
         ResetFilters();
         Gap(_headRow, 30f);
-        AddSortHead("#", 0, 90f, false);
+        AddSortHead("#", 0, NumberColumn, false);
         AddSortHead(Message("GameMode"), 4, _modeWidth, false);
         AddSortHead(Message("Difficulty"), 1, _difficultyWidth, false);
         // The result column has no sort head. A blank gap of its measured width keeps the later
@@ -571,16 +571,16 @@ internal static partial class LogView
                 result = Mathf.Max(result, field.GetPreferredValues(res).x);
             }
         }
-        // Header labels are measured at size 20 with the sort mark added, so these two columns are
-        // never narrower than their headings.
-        field.fontSize = IconMinCell;
+        // Header labels are measured at SmallFont, their drawn size, with the sort mark added, so
+        // these two columns are never narrower than their headings.
+        field.fontSize = SmallFont;
         mode = Mathf.Max(mode, field.GetPreferredValues(Message("GameMode") + " ▼").x);
         difficulty = Mathf.Max(difficulty, field.GetPreferredValues(Message("Difficulty") + " ▼").x);
         UnityEngine.Object.Destroy(field.gameObject);
         // A little air on each side so the names do not sit on the mark.
-        mode = Mathf.Ceil(mode) + 28f;
-        difficulty = Mathf.Ceil(difficulty) + 28f;
-        result = Mathf.Ceil(result) + 28f;
+        mode = Mathf.Ceil(mode) + ColumnGap;
+        difficulty = Mathf.Ceil(difficulty) + ColumnGap;
+        result = Mathf.Ceil(result) + ColumnGap;
         // The other columns keep a fixed share of the row; what is left is
         // split between these three columns.
         Canvas.ForceUpdateCanvases();
