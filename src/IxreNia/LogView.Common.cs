@@ -53,12 +53,11 @@ namespace IxreNia
             labelLayout.preferredWidth = width;
             Gap(_filterRow, 14f);
 
-            ConfigEntry<bool> captured = entry;
             void clicked()
             {
                 // The box and the label share this handler: it flips the stored setting, then
                 // rebuilds the list so the filter applies at once.
-                captured.Value = !captured.Value;
+                entry.Value = !entry.Value;
                 RefreshList();
             }
 
@@ -97,18 +96,17 @@ namespace IxreNia
             var button = label.gameObject.AddComponent<Button>();
             button.transition = Selectable.Transition.None;
             button.targetGraphic = label;
-            int captured = column;
             button.onClick.AddListener(delegate
             {
                 // Clicking the active column reverses its direction. A newly chosen column always
                 // starts descending.
-                if (_sortColumn == captured)
+                if (_sortColumn == column)
                 {
                     _sortAscending = !_sortAscending;
                 }
                 else
                 {
-                    _sortColumn = captured;
+                    _sortColumn = column;
                     _sortAscending = false;
                 }
 
@@ -219,10 +217,7 @@ namespace IxreNia
             var button = row.gameObject.AddComponent<Button>();
             button.transition = Selectable.Transition.None;
             button.targetGraphic = back;
-            // The closure gets its own copies of the row image and run.
-            RunSummary captured = run;
-            Image capturedBack = back;
-            button.onClick.AddListener(delegate { Select(capturedBack, captured); });
+            button.onClick.AddListener(delegate { Select(back, run); });
 
             HideButton(row, run, hidden);
 
@@ -869,12 +864,11 @@ namespace IxreNia
             Button button = code.gameObject.AddComponent<Button>();
             button.transition = Selectable.Transition.None;
             button.targetGraphic = code;
-            // The seed is captured separately because the click replaces code.text. Later clicks
-            // still copy the seed, not the confirmation message.
-            string captured = seed;
+            // The click replaces code.text, but later clicks still copy the seed, not the
+            // confirmation message.
             button.onClick.AddListener(delegate
             {
-                GUIUtility.systemCopyBuffer = captured;
+                GUIUtility.systemCopyBuffer = seed;
                 // The confirmation stays on the label until the tab row is rebuilt.
                 code.text = Message("MapSeedCopyCompleted");
                 code.color = HeadColor;

@@ -23,7 +23,7 @@ namespace IxreNia
                 contexts[RunData.Long(context, "acquisitionOrder")] = context;
 
             string path = EconomyGraphPlugin.FindRunFile(_run, ".pacts.json");
-            var cards = LoadPactCards(path);
+            var cards = LoadObjects(path);
             try
             {
                 // The file is rewritten only when FillCatalog reports a change. A failed write is
@@ -253,25 +253,25 @@ namespace IxreNia
             return new Color32((byte)(color.r * r), (byte)(color.g * g), (byte)(color.b * b), 255);
         }
 
-        static List<JObject> LoadPactCards(string path)
+        static List<JObject> LoadObjects(string path)
         {
-            var cards = new List<JObject>();
-            if (path == null) return cards;
+            var objects = new List<JObject>();
+            if (path == null) return objects;
             try
             {
                 foreach (var token in JArray.Parse(File.ReadAllText(path)))
                 {
-                    var card = token as JObject;
-                    if (card != null) cards.Add(card);
+                    var item = token as JObject;
+                    if (item != null) objects.Add(item);
                 }
             }
             catch (Exception ex)
             {
                 EconomyGraphPlugin.Log.LogWarning("[view] cannot read " + Path.GetFileName(path) + ": " + ex.Message);
-                // A file that fails partway yields no cards at all, never a partial list.
-                cards.Clear();
+                // A file that fails partway yields no objects at all, never a partial list.
+                objects.Clear();
             }
-            return cards;
+            return objects;
         }
 
         /// <summary>The button that shows or hides the text of the pacts.</summary>
@@ -333,7 +333,7 @@ namespace IxreNia
                 // The cache holds at most 300 runs and is emptied all at once when full.
                 if (PactTexts.Count >= 300) PactTexts.Clear();
                 texts = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (var card in LoadPactCards(EconomyGraphPlugin.FindRunFile(run, ".pacts.json")))
+                foreach (var card in LoadObjects(EconomyGraphPlugin.FindRunFile(run, ".pacts.json")))
                 {
                     var cardId = RunData.Str(card, "id");
                     // The first card for an id wins. A null description is stored as "", so only
@@ -346,12 +346,12 @@ namespace IxreNia
             return texts.TryGetValue(id, out text) ? text : null;
         }
 
-        static UnityEngine.Sprite PactSprite(RunSummary run, string id)
+        static Sprite PactSprite(RunSummary run, string id)
         {
-            var base_ = PactSprite(id);
+            var catalogSprite = PactSprite(id);
             // Only these two pacts have art redrawn; every other id returns the catalogue sprite.
             string with = id == "SponsorFamLotteryPact" ? "CoinTossIcon" : id == "BuyFams" ? "FakeIdIcon" : null;
-            if (base_ == null || run == null || with == null) return base_;
+            if (catalogSprite == null || run == null || with == null) return catalogSprite;
             try
             {
                 var fams = new List<Fams.EditIfFamAdd.FamType>();
@@ -371,13 +371,13 @@ namespace IxreNia
                     for (int i = 0; i < run.Patrons.Length; i++)
                         try { patrons.Add((BaseSystem.Patron)Enum.Parse(typeof(BaseSystem.Patron), run.Patrons[i])); } catch (Exception) { }
                     fams.AddRange(id == "BuyFams"
-                        ? (IEnumerable<Fams.EditIfFamAdd.FamType>)Pact.Pacts.GetItemPacts.CharacterFamRewards.GetNonSponsorFams(patrons)
+                        ? Pact.Pacts.GetItemPacts.CharacterFamRewards.GetNonSponsorFams(patrons)
                         : Pact.Pacts.GetItemPacts.CharacterFamRewards.GetSponsorFams(patrons));
                 }
                 if (fams.Count == 0)
                 {
                     PactArtNote(run.Path + "/" + id, id + ": no candidate familiars for run #" + run.Sequence);
-                    return base_;
+                    return catalogSprite;
                 }
                 string key = id;
                 // The key lists the familiar values in the order found, for example "BuyFams:3:7",
@@ -386,7 +386,7 @@ namespace IxreNia
                 Sprite redrawn;
                 // A cached null means the redraw was already tried and gave nothing, so the
                 // catalogue sprite is used.
-                if (RedrawnPacts.TryGetValue(key, out redrawn)) return redrawn ?? base_;
+                if (RedrawnPacts.TryGetValue(key, out redrawn)) return redrawn ?? catalogSprite;
                 redrawn = null;
                 var plugin = EconomyGraphPlugin.FindPlugin(EyeDropsGuid);
                 // Every break leaves redrawn null unless Make returned a Sprite.
@@ -401,17 +401,17 @@ namespace IxreNia
                     var makerType = type.Assembly.GetType("LwfEyeDrops." + with);
                     var make = makerType != null ? makerType.GetMethod("Make", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic) : null;
                     if (make == null) break;
-                    redrawn = make.Invoke(null, new object[] { base_, fams }) as Sprite;
+                    redrawn = make.Invoke(null, new object[] { catalogSprite, fams }) as Sprite;
                     break;
                 }
                 RedrawnPacts[key] = redrawn; // not redone against a mod that isn't there, every time a run is shown
                 PactArtNote(key, key + ": Eye Drops " + (plugin == null ? "not found" : redrawn != null ? "redrew it" : "left it as is"));
-                return redrawn ?? base_;
+                return redrawn ?? catalogSprite;
             }
             catch (Exception ex)
             {
                 EconomyGraphPlugin.Log.LogWarning("[view] cannot redraw the pact art of " + id + ": " + ex.Message);
-                return base_;
+                return catalogSprite;
             }
         }
 

@@ -19,7 +19,7 @@ namespace IxreNia
     /// </summary>
     internal static partial class LogView
     {
-        // ---- gold line ------------------------------------------------------
+        // ---- seed button ----------------------------------------------------
 
         private static void SeedButton(RectTransform row, RunSummary run, JObject json)
         {
@@ -238,11 +238,9 @@ namespace IxreNia
             Button control = face.gameObject.AddComponent<Button>();
             control.transition = Selectable.Transition.None;
             control.targetGraphic = image;
-            bool captured = value;
-            ConfigEntry<bool> capturedEntry = entry;
             // Writing the config entry persists the choice; ApplyTab then redraws the page so the
             // new format shows.
-            control.onClick.AddListener(delegate { capturedEntry.Value = captured; ApplyTab(); });
+            control.onClick.AddListener(delegate { entry.Value = value; ApplyTab(); });
         }
 
         private static void NoData()
@@ -416,8 +414,7 @@ namespace IxreNia
             }
             if (value < 1000000L)
             {
-                float k = value / 1000f;
-                return k.ToString("0.#") + "K";
+                return (value / 1000f).ToString("0.#") + "K";
             }
             return (value / 1000000f).ToString("0.##") + "M";
         }
@@ -485,12 +482,12 @@ namespace IxreNia
         private static void BuildCraftTable(JObject stats)
         {
             List<JObject> counts = Objects(stats, "craftConfiguration");
-            List<JObject> recipes = LoadPactCards(EconomyGraphPlugin.FindRunFile(_run, ".recipes.json"));
+            List<JObject> recipes = LoadObjects(EconomyGraphPlugin.FindRunFile(_run, ".recipes.json"));
             // The recipe file takes precedence even when the counts are empty; BuildRecipeList
             // then reports no data itself.
             if (recipes.Count > 0)
             {
-                BuildRecipeList(recipes, counts, stats);
+                BuildRecipeList(recipes, counts);
                 return;
             }
             if (counts.Count == 0)
@@ -523,7 +520,7 @@ namespace IxreNia
         /// (count, result, ingredients, speed, produced count), sorted by the
         /// working count high to low.
         /// </summary>
-        private static void BuildRecipeList(List<JObject> recipes, List<JObject> crafts, JObject stats)
+        private static void BuildRecipeList(List<JObject> recipes, List<JObject> crafts)
         {
             Dictionary<string, long> working = new Dictionary<string, long>();
             foreach (JObject craft in crafts)
@@ -550,96 +547,94 @@ namespace IxreNia
             }
             string sec = Safe(() => LocalizedTextGetter.GetPactData("sec"), "s");
             bool any = false;
+            foreach (string kind in kinds)
             {
-                foreach (string kind in kinds)
+                // Only recipes with more than zero working crafters are listed. That also
+                // guarantees the working[...] lookups in the sort and in the count cell find
+                // their key.
+                List<JObject> books = recipes.FindAll(delegate (JObject row)
                 {
-                    // Only recipes with more than zero working crafters are listed. That also
-                    // guarantees the working[...] lookups in the sort and in the count cell find
-                    // their key.
-                    List<JObject> books = recipes.FindAll(delegate (JObject row)
+                    long held;
+                    return RunData.Str(row, "kind") == kind
+                        && working.TryGetValue(kind + "/" + RunData.Str(row, "id"), out held)
+                        && held > 0;
+                });
+                if (books.Count == 0)
+                {
+                    continue;
+                }
+                books.Sort(delegate (JObject a, JObject b)
+                {
+                    return working[kind + "/" + RunData.Str(b, "id")]
+                        .CompareTo(working[kind + "/" + RunData.Str(a, "id")]);
+                });
+                // A spacer only between crafter groups, never above the first.
+                if (any)
+                {
+                    Gap(Row(_detail, 14), 1f);
+                }
+                any = true;
+                RectTransform head = Row(_detail, 44);
+                // The crafter's face icon is used only when no head sprite exists.
+                Icon(head, CrafterHead(kind) ?? CrafterSprite(kind), RowHeight);
+                Cell(head, CrafterName(kind), 24, HeadColor, 0f, false);
+                RectTransform info = Row(_detail, 32);
+                Cell(info, Message("StatsColumnPlacedCount"), InfoFont, DimColor, CraftCountWidth, true);
+                Gap(info, 16f);
+                Cell(info, Message("StatsColumnItem"), InfoFont, DimColor, 392f, false);
+                Cell(info, Message("FamRecipeCurrent"), InfoFont, DimColor, CraftRecipeWidth, false);
+                // The speed header shows "/s" or "s" to match the chosen mode.
+                Cell(info, perSecond ? "/" + sec : sec, InfoFont, DimColor, CraftTimeWidth, true);
+                Cell(info, Message("StatsColumnProduction"), InfoFont, DimColor, CraftTotalWidth, true);
+                for (int i = 0; i < books.Count; i++)
+                {
+                    JObject row = books[i];
+                    JObject result = RunData.Obj(row, "result");
+                    string resultId = RunData.Str(result, "id");
+                    RectTransform line = Row(_detail, RowHeight);
+                    Cell(line, working[kind + "/" + RunData.Str(row, "id")].ToString("N0"),
+                        Font, TextColor, CraftCountWidth, true);
+                    Gap(line, 16f);
+                    Icon(line, AnySprite(resultId), IconSize);
+                    Cell(line, AnyName(resultId), SmallFont, TextColor, CraftItemWidth, false);
+                    Cell(line, "x" + Compact(RunData.Long(result, "count")),
+                        SmallFont, TextColor, CraftYieldWidth, false);
+                    // The ingredients in a fixed-width strip of their own,
+                    // its padding zeroed.
+                    RectTransform follow = Row(line, RowHeight);
+                    // These lines rely on Row having already attached a HorizontalLayoutGroup
+                    // and a LayoutElement. The strip's width is pinned to CraftRecipeWidth so
+                    // it lines up under the recipe header column.
+                    HorizontalLayoutGroup flow = follow.GetComponent<HorizontalLayoutGroup>();
+                    flow.padding = new RectOffset(0, 0, 0, 0);
+                    LayoutElement flowSize = follow.GetComponent<LayoutElement>();
+                    flowSize.minWidth = CraftRecipeWidth;
+                    flowSize.preferredWidth = CraftRecipeWidth;
+                    flowSize.flexibleWidth = 0f;
+                    foreach (JObject ingredient in Objects(row, "ingredients"))
                     {
-                        long held;
-                        return RunData.Str(row, "kind") == kind
-                            && working.TryGetValue(kind + "/" + RunData.Str(row, "id"), out held)
-                            && held > 0;
-                    });
-                    if (books.Count == 0)
-                    {
-                        continue;
-                    }
-                    books.Sort(delegate (JObject a, JObject b)
-                    {
-                        return working[kind + "/" + RunData.Str(b, "id")]
-                            .CompareTo(working[kind + "/" + RunData.Str(a, "id")]);
-                    });
-                    // A spacer only between crafter groups, never above the first.
-                    if (any)
-                    {
-                        Gap(Row(_detail, 14), 1f);
-                    }
-                    any = true;
-                    RectTransform head = Row(_detail, 44);
-                    // The crafter's face icon is used only when no head sprite exists.
-                    Icon(head, CrafterHead(kind) ?? CrafterSprite(kind), RowHeight);
-                    Cell(head, CrafterName(kind), 24, HeadColor, 0f, false);
-                    RectTransform info = Row(_detail, 32);
-                    Cell(info, Message("StatsColumnPlacedCount"), InfoFont, DimColor, CraftCountWidth, true);
-                    Gap(info, 16f);
-                    Cell(info, Message("StatsColumnItem"), InfoFont, DimColor, 392f, false);
-                    Cell(info, Message("FamRecipeCurrent"), InfoFont, DimColor, CraftRecipeWidth, false);
-                    // The speed header shows "/s" or "s" to match the chosen mode.
-                    Cell(info, perSecond ? "/" + sec : sec, InfoFont, DimColor, CraftTimeWidth, true);
-                    Cell(info, Message("StatsColumnProduction"), InfoFont, DimColor, CraftTotalWidth, true);
-                    for (int i = 0; i < books.Count; i++)
-                    {
-                        JObject row = books[i];
-                        JObject result = RunData.Obj(row, "result");
-                        string resultId = RunData.Str(result, "id");
-                        RectTransform line = Row(_detail, RowHeight);
-                        Cell(line, working[kind + "/" + RunData.Str(row, "id")].ToString("N0"),
-                            Font, TextColor, CraftCountWidth, true);
-                        Gap(line, 16f);
-                        Icon(line, AnySprite(resultId), IconSize);
-                        Cell(line, AnyName(resultId), SmallFont, TextColor, CraftItemWidth, false);
-                        Cell(line, "x" + Compact(RunData.Long(result, "count")),
-                            SmallFont, TextColor, CraftYieldWidth, false);
-                        // The ingredients in a fixed-width strip of their own,
-                        // its padding zeroed.
-                        RectTransform follow = Row(line, RowHeight);
-                        // These lines rely on Row having already attached a HorizontalLayoutGroup
-                        // and a LayoutElement. The strip's width is pinned to CraftRecipeWidth so
-                        // it lines up under the recipe header column.
-                        HorizontalLayoutGroup flow = follow.GetComponent<HorizontalLayoutGroup>();
-                        flow.padding = new RectOffset(0, 0, 0, 0);
-                        LayoutElement flowSize = follow.GetComponent<LayoutElement>();
-                        flowSize.minWidth = CraftRecipeWidth;
-                        flowSize.preferredWidth = CraftRecipeWidth;
-                        flowSize.flexibleWidth = 0f;
-                        foreach (JObject increase in Objects(row, "ingredients"))
+                        string ingredientId = RunData.Str(ingredient, "id");
+                        // Ingredients without an id are skipped rather than shown with an
+                        // empty icon.
+                        if (ingredientId == null)
                         {
-                            string ingredientId = RunData.Str(increase, "id");
-                            // Ingredients without an id are skipped rather than shown with an
-                            // empty icon.
-                            if (ingredientId == null)
-                            {
-                                continue;
-                            }
-                            Icon(follow, AnySprite(ingredientId), IconSize);
-                            Cell(follow, "x" + Compact(RunData.Long(increase, "count")),
-                                SmallFont, TextColor, CraftIngredientWidth, false);
+                            continue;
                         }
-                        double seconds = RunData.Num(row, "time");
-                        // Per-second mode divides the result count by the craft time, e.g. 2 items
-                        // every 4 s gives "0.5". A zero or negative time shows "-" instead of
-                        // dividing; seconds mode shows the raw time as it is.
-                        string speed = perSecond
-                            ? (seconds > 0 ? (RunData.Long(result, "count") / seconds).ToString("0.##") : "-")
-                            : seconds.ToString("0.##");
-                        Cell(line, speed, SmallFont, TextColor, CraftTimeWidth, true);
-                        // A missing "made" shows "-" so it reads differently from a real zero.
-                        Cell(line, RunData.Has(row, "made") ? RunData.Long(row, "made").ToString("N0") : "-",
-                            SmallFont, TextColor, CraftTotalWidth, true);
+                        Icon(follow, AnySprite(ingredientId), IconSize);
+                        Cell(follow, "x" + Compact(RunData.Long(ingredient, "count")),
+                            SmallFont, TextColor, CraftIngredientWidth, false);
                     }
+                    double seconds = RunData.Num(row, "time");
+                    // Per-second mode divides the result count by the craft time, e.g. 2 items
+                    // every 4 s gives "0.5". A zero or negative time shows "-" instead of
+                    // dividing; seconds mode shows the raw time as it is.
+                    string speed = perSecond
+                        ? (seconds > 0 ? (RunData.Long(result, "count") / seconds).ToString("0.##") : "-")
+                        : seconds.ToString("0.##");
+                    Cell(line, speed, SmallFont, TextColor, CraftTimeWidth, true);
+                    // A missing "made" shows "-" so it reads differently from a real zero.
+                    Cell(line, RunData.Has(row, "made") ? RunData.Long(row, "made").ToString("N0") : "-",
+                        SmallFont, TextColor, CraftTotalWidth, true);
                 }
             }
             // Reached when no crafter kind had any recipe with working crafters.

@@ -205,7 +205,7 @@ namespace IxreNia
             try
             {
                 InGameDialogueDefinition definition;
-                if (InGameDialogueMaster.TryGetByUsage(effect + "Comment", (BaseSystem.Patron)patron, out definition) && definition != null)
+                if (InGameDialogueMaster.TryGetByUsage(effect + "Comment", (Patron)patron, out definition) && definition != null)
                     return definition.UtageIconName;
             }
             catch (Exception) { }

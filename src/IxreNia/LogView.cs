@@ -65,7 +65,7 @@ internal static partial class LogView
     private const int HeadSize = 96;
 
     private static GameObject _root;
-    private static TMPro.TMP_FontAsset _font;
+    private static TMP_FontAsset _font;
     private static RectTransform _detail;
     private static ScrollRect _detailScroll;
     private static RectTransform _graphArea;
