@@ -35,17 +35,17 @@ namespace IxreNia
                 bool selected = _patronFilter.Contains(patron);
 
                 var rect = Rect("Patron", _filterRow);
-                var smart = rect.gameObject.AddComponent<LayoutElement>();
-                smart.minWidth = 34; smart.preferredWidth = 34; smart.minHeight = 34; smart.preferredHeight = 34;
+                var size = rect.gameObject.AddComponent<LayoutElement>();
+                size.minWidth = 34; size.preferredWidth = 34; size.minHeight = 34; size.preferredHeight = 34;
                 var image = rect.gameObject.AddComponent<Image>();
                 image.sprite = PatronSprite(patron);
                 image.preserveAspect = true;
                 // The filter holds at most three patrons. With three chosen, every other mark is
                 // dimmed further and takes no click.
-                bool sole = !selected && _patronFilter.Count >= MaxPatronFilter; // three set already, a fourth cannot be added
+                bool full = !selected && _patronFilter.Count >= MaxPatronFilter; // three set already, a fourth cannot be added
                 // Full alpha when this mark is chosen or no filter is set. 0.3 when other marks
                 // are chosen, 0.12 when the filter is full.
-                image.color = new Color(1f, 1f, 1f, selected || _patronFilter.Count == 0 ? 1f : (sole ? 0.12f : 0.3f));
+                image.color = new Color(1f, 1f, 1f, selected || _patronFilter.Count == 0 ? 1f : (full ? 0.12f : 0.3f));
 
                 // A stripe under the chosen.
                 if (selected)
@@ -60,7 +60,7 @@ namespace IxreNia
                     line.raycastTarget = false;
                 }
 
-                if (sole)
+                if (full)
                 {
                     image.raycastTarget = false; // it cannot be added, so it cannot be clicked
                     continue;
@@ -69,12 +69,11 @@ namespace IxreNia
                 var button = rect.gameObject.AddComponent<Button>();
                 button.transition = Selectable.Transition.None; // the pixel colour itself carries the state
                 button.targetGraphic = image;
-                string captured = patron;
                 button.onClick.AddListener(() =>
                 {
                     // Remove returns false when the patron is absent, so one click toggles it. The
                     // page goes back to 0 because the filtered count changes.
-                    if (!_patronFilter.Remove(captured)) _patronFilter.Add(captured);
+                    if (!_patronFilter.Remove(patron)) _patronFilter.Add(patron);
                     _listPage = 0;
                     RefreshList();
                 });
@@ -151,11 +150,10 @@ namespace IxreNia
             var button = cell.gameObject.AddComponent<Button>();
             button.transition = Selectable.Transition.None; // the star colour carries it, not the button tints
             button.targetGraphic = mesh;
-            RunSummary captured = run;
             // The target is fixed when the row is built. Each click rebuilds the list, so the next
             // button carries the new state.
             bool to = !favorite;
-            button.onClick.AddListener(() => { SetFavorite(captured, to); RefreshList(); });
+            button.onClick.AddListener(() => { SetFavorite(run, to); RefreshList(); });
         }
 
         // A faint rule that parts groups of the filter row.
@@ -267,9 +265,8 @@ namespace IxreNia
             var colors = button.colors;
             colors.highlightedColor = new Color(1.6f, 1.6f, 1.6f, 1f); // Unity's highlighted multiplies: 160%
             button.colors = colors;
-            RunSummary captured = run;
             bool to = !hidden;
-            button.onClick.AddListener(() => { SetHidden(captured, to); RefreshList(); });
+            button.onClick.AddListener(() => { SetHidden(run, to); RefreshList(); });
         }
 
         // The pager opposite the filters: a back chevron and its mirror.

@@ -17,14 +17,14 @@ namespace IxreNia
         private static void FitButton(RectTransform row)
         {
             RectTransform fit = Rect("Fit", row);
-            LayoutElement fitLe = fit.gameObject.AddComponent<LayoutElement>();
-            fitLe.minWidth = 30f;
-            fitLe.preferredWidth = 30f;
-            fitLe.minHeight = 30f;
-            fitLe.preferredHeight = 30f;
-            MapMesh fitb = fit.gameObject.AddComponent<MapMesh>();
-            Color32 fg = TextColor;
-            fitb.Quad(0f, 0f, 30f, 30f, new Color32(255, 255, 255, 12));
+            LayoutElement layout = fit.gameObject.AddComponent<LayoutElement>();
+            layout.minWidth = 30f;
+            layout.preferredWidth = 30f;
+            layout.minHeight = 30f;
+            layout.preferredHeight = 30f;
+            MapMesh mesh = fit.gameObject.AddComponent<MapMesh>();
+            Color32 color = TextColor;
+            mesh.Quad(0f, 0f, 30f, 30f, new Color32(255, 255, 255, 12));
             // four corner brackets
             float[] cornerXs = { 4f, 18f };
             float[] cornerYs = { 4f, 18f };
@@ -38,14 +38,14 @@ namespace IxreNia
                     // edge. The bottom bar sits at y+6 and the right bar at x+6, so the brackets
                     // open toward the centre. For example, the bottom-right corner has bars at
                     // y=24 and x=24, spanning 18 to 26.
-                    fitb.Quad(cornerx, cy == 0 ? cornery : cornery + 6f, 8f, 2f, fg);
-                    fitb.Quad(cx == 0 ? cornerx : cornerx + 6f, cornery, 2f, 8f, fg);
+                    mesh.Quad(cornerx, cy == 0 ? cornery : cornery + 6f, 8f, 2f, color);
+                    mesh.Quad(cx == 0 ? cornerx : cornerx + 6f, cornery, 2f, 8f, color);
                 }
             }
-            Button fbt = fit.gameObject.AddComponent<Button>();
-            fbt.transition = Selectable.Transition.None;
-            fbt.targetGraphic = fitb;
-            fbt.onClick.AddListener(delegate
+            Button button = fit.gameObject.AddComponent<Button>();
+            button.transition = Selectable.Transition.None;
+            button.targetGraphic = mesh;
+            button.onClick.AddListener(delegate
             {
                 // Both the cached content and the scale are dropped before rebuilding, so BuildMap
                 // starts without them instead of reusing the current view.
@@ -59,24 +59,24 @@ namespace IxreNia
             // The on or off look is read once, when the button is built. A click changes only the
             // saved setting and rebuilds the map.
             bool on = EconomyGraphPlugin.ShowGrid.Value;
-            RectTransform gt = Rect("Grid", row);
-            LayoutElement gle = gt.gameObject.AddComponent<LayoutElement>();
-            gle.minWidth = 30f;
-            gle.preferredWidth = 30f;
-            gle.minHeight = 30f;
-            gle.preferredHeight = 30f;
-            MapMesh gfx = gt.gameObject.AddComponent<MapMesh>();
-            Color32 gc = on ? (Color32)TextColor : new Color32(255, 255, 255, 70);
-            gfx.Quad(0f, 0f, 30f, 30f, new Color32(255, 255, 255, on ? (byte)40 : (byte)12));
-            gfx.Frame(3f, 3f, 24f, 24f, 2f, gc);
-            gfx.Quad(10f, 3f, 2f, 24f, gc);
-            gfx.Quad(18f, 3f, 2f, 24f, gc);
-            gfx.Quad(3f, 10f, 24f, 2f, gc);
-            gfx.Quad(3f, 18f, 24f, 2f, gc);
-            Button gb = gt.gameObject.AddComponent<Button>();
-            gb.transition = Selectable.Transition.None;
-            gb.targetGraphic = gfx;
-            gb.onClick.AddListener(delegate
+            RectTransform holder = Rect("Grid", row);
+            LayoutElement layout = holder.gameObject.AddComponent<LayoutElement>();
+            layout.minWidth = 30f;
+            layout.preferredWidth = 30f;
+            layout.minHeight = 30f;
+            layout.preferredHeight = 30f;
+            MapMesh mesh = holder.gameObject.AddComponent<MapMesh>();
+            Color32 color = on ? (Color32)TextColor : new Color32(255, 255, 255, 70);
+            mesh.Quad(0f, 0f, 30f, 30f, new Color32(255, 255, 255, on ? (byte)40 : (byte)12));
+            mesh.Frame(3f, 3f, 24f, 24f, 2f, color);
+            mesh.Quad(10f, 3f, 2f, 24f, color);
+            mesh.Quad(18f, 3f, 2f, 24f, color);
+            mesh.Quad(3f, 10f, 24f, 2f, color);
+            mesh.Quad(3f, 18f, 24f, 2f, color);
+            Button button = holder.gameObject.AddComponent<Button>();
+            button.transition = Selectable.Transition.None;
+            button.targetGraphic = mesh;
+            button.onClick.AddListener(delegate
             {
                 EconomyGraphPlugin.ShowGrid.Value = !EconomyGraphPlugin.ShowGrid.Value;
                 BuildMap();
@@ -245,10 +245,10 @@ namespace IxreNia
             // A demand without text is shown by its id alone, as an icon or else a name.
             if (string.IsNullOrEmpty(demand.Text))
             {
-                Sprite dIcon = InfoSprite(demand.Id);
-                if (dIcon != null)
+                Sprite icon = InfoSprite(demand.Id);
+                if (icon != null)
                 {
-                    Icon(row, dIcon, InfoIcon);
+                    Icon(row, icon, InfoIcon);
                 }
                 else
                 {
@@ -259,29 +259,29 @@ namespace IxreNia
             {
                 // Newlines become spaces because the whole demand is laid out on one horizontal
                 // row.
-                string dText = demand.Text.Replace('\n', ' ');
-                int dFrom = 0;
+                string text = demand.Text.Replace('\n', ' ');
+                int from = 0;
                 // Text between links, and after the last link, is emitted as plain pieces, and
                 // each link becomes an icon or its shown name. For example, "Bring
                 // [url=k-x]X[/url] now" gives "Bring ", an icon, " now". Group 1 is the link
                 // target and group 2 is the shown name.
-                foreach (Match dm in LinkPattern.Matches(dText))
+                foreach (Match link in LinkPattern.Matches(text))
                 {
-                    InfoPiece(row, dText.Substring(dFrom, dm.Index - dFrom));
-                    Sprite dIcon = InfoSprite(dm.Groups[1].Value);
-                    if (dIcon != null)
+                    InfoPiece(row, text.Substring(from, link.Index - from));
+                    Sprite icon = InfoSprite(link.Groups[1].Value);
+                    if (icon != null)
                     {
-                        Icon(row, dIcon, InfoIcon);
+                        Icon(row, icon, InfoIcon);
                     }
                     else
                     {
-                        InfoPiece(row, dm.Groups[2].Value);
+                        InfoPiece(row, link.Groups[2].Value);
                     }
-                    // dFrom always points just past the last consumed link, so no text is emitted
+                    // from always points just past the last consumed link, so no text is emitted
                     // twice or skipped.
-                    dFrom = dm.Index + dm.Length;
+                    from = link.Index + link.Length;
                 }
-                InfoPiece(row, dText.Substring(dFrom));
+                InfoPiece(row, text.Substring(from));
             }
             // current / goal at the end like the in-game demand list
             Gap(row, 10f);
@@ -325,8 +325,8 @@ namespace IxreNia
                 Icon(t, InfoSprite(rate.Id), InfoIcon);
                 // Rates below 1 keep three decimals so small rates stay readable. For example,
                 // 0.125 shows as "0.125" where "0.##" would give "0.13", and 12.5 shows as "12.5".
-                string psv = rate.PerSec >= 1f ? rate.PerSec.ToString("0.##") : rate.PerSec.ToString("0.###");
-                Cell(t, psv + "/" + psec, InfoFont, TextColor);
+                string perSec = rate.PerSec >= 1f ? rate.PerSec.ToString("0.##") : rate.PerSec.ToString("0.###");
+                Cell(t, perSec + "/" + psec, InfoFont, TextColor);
                 Gap(t, 8f);
             }
         }
@@ -407,20 +407,20 @@ namespace IxreNia
             {
                 // the run's own ingredients and result, time from the ingredient
                 // rate or from the result's
-                int nIng = 0;
-                for (int ii = 0; ii < recorded.RecipeIngredients.Count; ii++)
+                int ingredients = 0;
+                for (int i = 0; i < recorded.RecipeIngredients.Count; i++)
                 {
-                    KeyValuePair<string, int> ing = recorded.RecipeIngredients[ii];
+                    KeyValuePair<string, int> ing = recorded.RecipeIngredients[i];
                     if (IsNoIngredient(ing.Key))
                     {
                         continue;
                     }
-                    nIng++;
-                    Icon(row, InfoSprite(recorded.RecipeIngredients[ii].Key), InfoIcon);
-                    Cell(row, "x" + recorded.RecipeIngredients[ii].Value.ToString("N0"), InfoFont, TextColor);
+                    ingredients++;
+                    Icon(row, InfoSprite(recorded.RecipeIngredients[i].Key), InfoIcon);
+                    Cell(row, "x" + recorded.RecipeIngredients[i].Value.ToString("N0"), InfoFont, TextColor);
                     Gap(row, 4f);
                 }
-                if (nIng > 0)
+                if (ingredients > 0)
                 {
                     RecipeArrow(row);
                 }
@@ -433,9 +433,9 @@ namespace IxreNia
                 // s.
                 float time = recorded.RecipeTime;
                 bool timed = false;
-                for (int ii = 0; ii < recorded.RecipeIngredients.Count && !timed; ii++)
+                for (int i = 0; i < recorded.RecipeIngredients.Count && !timed; i++)
                 {
-                    KeyValuePair<string, int> ing = recorded.RecipeIngredients[ii];
+                    KeyValuePair<string, int> ing = recorded.RecipeIngredients[i];
                     if (ing.Value <= 0)
                     {
                         continue;
@@ -443,11 +443,11 @@ namespace IxreNia
                     for (int j = 0; j < recorded.Rates.Count; j++)
                     {
                         MapRate r = recorded.Rates[j];
-                        if (r.Kind != 1 || r.Id != recorded.RecipeIngredients[ii].Key || r.PerSec <= 0f)
+                        if (r.Kind != 1 || r.Id != recorded.RecipeIngredients[i].Key || r.PerSec <= 0f)
                         {
                             continue;
                         }
-                        time = recorded.RecipeIngredients[ii].Value / r.PerSec;
+                        time = recorded.RecipeIngredients[i].Value / r.PerSec;
                         timed = true;
                         break;
                     }
@@ -455,7 +455,7 @@ namespace IxreNia
                 // The result's produce rate (kind 0) is used only when the recipe has no real
                 // ingredients. For example, 3 results produced at 0.5/s gives 6 s. If there are
                 // ingredients but none has a rate, the recorded RecipeTime stays.
-                if (!timed && nIng == 0 && recorded.RecipeResultCount > 0)
+                if (!timed && ingredients == 0 && recorded.RecipeResultCount > 0)
                 {
                     for (int j = 0; j < recorded.Rates.Count; j++)
                     {
@@ -477,19 +477,19 @@ namespace IxreNia
             }
             else
             {
-                int nIng = 0;
+                int ingredients = 0;
                 foreach (RecipeValueDefinition ing in recipe.Ingredients)
                 {
                     if (IsNoIngredient(ing.Key))
                     {
                         continue;
                     }
-                    nIng++;
+                    ingredients++;
                     Icon(row, InfoSprite(ing.Key), InfoIcon);
                     Cell(row, "x" + ing.Count.ToString("N0"), InfoFont, TextColor);
                     Gap(row, 4f);
                 }
-                if (nIng > 0)
+                if (ingredients > 0)
                 {
                     RecipeArrow(row);
                 }
@@ -525,8 +525,8 @@ namespace IxreNia
                 Cell(row, PactName(o.Reward), InfoFont, TextColor);
                 return;
             }
-            string pget = Safe(delegate { return LocalizedTextGetter.GetPactData("Get"); }, ">");
-            Cell(row, pget + " :", InfoFont, TextColor);
+            string getLabel = Safe(delegate { return LocalizedTextGetter.GetPactData("Get"); }, ">");
+            Cell(row, getLabel + " :", InfoFont, TextColor);
             Icon(row, InfoSprite(o.Reward), InfoIcon);
             // The amount is appended only when it is positive.
             Cell(row, AnyName(o.Reward) + (o.RewardCount > 0
@@ -657,41 +657,41 @@ namespace IxreNia
             {
                 _taxSlotsFor = path;
                 _taxSlots.Clear();
-                string tf = _run != null ? EconomyGraphPlugin.FindRunFile(_run, TaxSuffix) : null;
+                string file = _run != null ? EconomyGraphPlugin.FindRunFile(_run, TaxSuffix) : null;
                 try
                 {
-                    if (tf != null)
+                    if (file != null)
                     {
                         // Two passes over the same lines: every "order" line is applied first,
                         // then every "entry" line. An entry therefore overrides the order
                         // assignment for its slot wherever it appears in the file.
-                        string[] tlines = File.ReadAllLines(tf);
-                        foreach (string tl in tlines)
+                        string[] lines = File.ReadAllLines(file);
+                        foreach (string line in lines)
                         {
-                            string[] tff = tl.Split('\t');
-                            if (tff[0] != "order")
+                            string[] fields = line.Split('\t');
+                            if (fields[0] != "order")
                             {
                                 continue;
                             }
-                            for (int j = 1; j < tff.Length; j++)
+                            for (int j = 1; j < fields.Length; j++)
                             {
-                                if (tff[j].Length > 0)
+                                if (fields[j].Length > 0)
                                 {
                                     // Column j of an order line belongs to slot j-1. For example,
                                     // "order\tA\t\tC" assigns slot 0 to A and slot 2 to C, and
                                     // leaves slot 1 open.
-                                    _taxSlots[j - 1] = tff[j];
+                                    _taxSlots[j - 1] = fields[j];
                                 }
                             }
                         }
-                        foreach (string tl2 in tlines)
+                        foreach (string line in lines)
                         {
-                            string[] tff2 = tl2.Split('\t');
-                            if (tff2[0] == "entry" && tff2.Length >= 3 && tff2[2].Length > 0)
+                            string[] fields = line.Split('\t');
+                            if (fields[0] == "entry" && fields.Length >= 3 && fields[2].Length > 0)
                             {
                                 // Int turns a non-numeric slot field into 0, so such an entry
                                 // lands on slot 0.
-                                _taxSlots[Int(tff2[1])] = tff2[2];
+                                _taxSlots[Int(fields[1])] = fields[2];
                             }
                         }
                     }
@@ -708,24 +708,24 @@ namespace IxreNia
                 // least one assignment.
                 if (_taxSlots.Count > 0)
                 {
-                    List<JObject> window = Objects(_json, "taxSlots");
+                    List<JObject> slots = Objects(_json, "taxSlots");
                     List<string> spare = new List<string>();
-                    foreach (JObject w in window)
+                    foreach (JObject taxSlot in slots)
                     {
-                        string fx = RunData.Str(w, "effectId");
-                        if (fx != null && !_taxSlots.ContainsValue(fx))
+                        string effect = RunData.Str(taxSlot, "effectId");
+                        if (effect != null && !_taxSlots.ContainsValue(effect))
                         {
-                            spare.Add(fx);
+                            spare.Add(effect);
                         }
                     }
-                    foreach (JObject w in window)
+                    foreach (JObject taxSlot in slots)
                     {
-                        int sx = (int)RunData.Long(w, "slotIndex");
-                        if (_taxSlots.ContainsKey(sx) || spare.Count <= 0)
+                        int index = (int)RunData.Long(taxSlot, "slotIndex");
+                        if (_taxSlots.ContainsKey(index) || spare.Count <= 0)
                         {
                             continue;
                         }
-                        _taxSlots[sx] = spare[0];
+                        _taxSlots[index] = spare[0];
                         spare.RemoveAt(0);
                     }
                 }

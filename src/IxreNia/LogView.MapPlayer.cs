@@ -12,18 +12,18 @@ namespace IxreNia
         /// time is lit.
         static void BuildPactBox(MapShot shot)
         {
-            var pacts = LogView.Objects(_json, "pactHistory");
+            var pacts = Objects(_json, "pactHistory");
             // The total is taken before the tax slots are appended, so it counts contracts only.
             int total = pacts.Count;
             // each activated tax slot is listed among the contracts, at the moment it started
-            foreach (JObject slot in LogView.Objects(_json, "taxSlots"))
+            foreach (JObject slot in Objects(_json, "taxSlots"))
                 if (RunData.Has(slot, "activatedAtElapsedGameplaySeconds"))
                 {
-                    JObject turnAway = new JObject();
-                    turnAway["taxEffect"] = TaxEffect(slot);
-                    turnAway["taxSlot"] = RunData.Long(slot, "slotIndex");
-                    turnAway["acquiredAtElapsedGameplaySeconds"] = (double)RunData.Num(slot, "activatedAtElapsedGameplaySeconds");
-                    pacts.Add(turnAway);
+                    JObject tax = new JObject();
+                    tax["taxEffect"] = TaxEffect(slot);
+                    tax["taxSlot"] = RunData.Long(slot, "slotIndex");
+                    tax["acquiredAtElapsedGameplaySeconds"] = RunData.Num(slot, "activatedAtElapsedGameplaySeconds");
+                    pacts.Add(tax);
                 }
             // Without contracts or activated taxes, no box is drawn.
             if (pacts.Count == 0) return;
@@ -49,10 +49,10 @@ namespace IxreNia
             // This counts only the entries without a tax effect, so the heading shows plain
             // contracts taken by the shot time against the total counted before the tax slots were
             // added.
-            int taxesTaken = 0;
+            int pactsTaken = 0;
             for (int i = 0; i < taken; i++)
                 if (!RunData.Has(pacts[i], "taxEffect"))
-                    taxesTaken++;
+                    pactsTaken++;
 
             float viewHeight = Mathf.Min(pacts.Count, PactBoxRows) * 38f;
             RectTransform box = Rect("Pacts", _mapPane);
@@ -71,7 +71,7 @@ namespace IxreNia
             boxLayout.spacing = 2f;
             box.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             RectTransform titleRow = Row(box, IconSize);
-            Cell(titleRow, Message("PactHistory") + "  " + taxesTaken + "/" + total, InfoFont, DimColor, -1f, false);
+            Cell(titleRow, Message("PactHistory") + "  " + pactsTaken + "/" + total, InfoFont, DimColor, -1f, false);
             RectTransform foldRow = Rect("Fold", titleRow);
             LayoutElement foldLayout = foldRow.gameObject.AddComponent<LayoutElement>();
             foldLayout.minWidth = 28f;
@@ -174,14 +174,13 @@ namespace IxreNia
                 Button pick = row.gameObject.AddComponent<Button>();
                 pick.transition = Selectable.Transition.None;
                 pick.targetGraphic = hit;
-                int capturedShot = onShot;
                 pick.onClick.AddListener(delegate
                 {
                     _mapPlaying = false;
                     // Clicking the current shot only stops playback.
-                    if (capturedShot == _mapStep)
+                    if (onShot == _mapStep)
                         return;
-                    _mapStep = capturedShot;
+                    _mapStep = onShot;
                     BuildMap();
                 });
             }
@@ -274,7 +273,7 @@ namespace IxreNia
                 rail.Quad(at - 1f, 11f, 2f, 14f, i <= _mapStep ? headColor : new Color32(255, 255, 255, 130));
             }
             // a mark where a tax slot was activated
-            foreach (JObject slot in LogView.Objects(_json, "taxSlots"))
+            foreach (JObject slot in Objects(_json, "taxSlots"))
                 if (RunData.Has(slot, "activatedAtElapsedGameplaySeconds"))
                 {
                     float at = (float)RunData.Num(slot, "activatedAtElapsedGameplaySeconds");
@@ -351,12 +350,11 @@ namespace IxreNia
             // On the first shot the button is greyed and gets no click handler.
             bool enabled = _mapStep > 0;
             MapMesh mesh = holder.gameObject.AddComponent<MapMesh>();
-            MapMesh icon = mesh;
             Color32 color = enabled ? TextColor : new Color(1f, 1f, 1f, 0.2f);
             mesh.Quad(0f, 0f, 38f, 32f, new Color32(255, 255, 255, 24));
-            icon.Quad(5f, 9f, 3f, 14f, color);
-            icon.Arrow(4f, 4f, 24f, new Vector2(-1f, 0f), color);
-            icon.Arrow(14f, 4f, 24f, new Vector2(-1f, 0f), color);
+            mesh.Quad(5f, 9f, 3f, 14f, color);
+            mesh.Arrow(4f, 4f, 24f, new Vector2(-1f, 0f), color);
+            mesh.Arrow(14f, 4f, 24f, new Vector2(-1f, 0f), color);
             if (!enabled)
                 return;
             Button button = holder.gameObject.AddComponent<Button>();
@@ -438,18 +436,16 @@ namespace IxreNia
             int at = _mapStep + by;
             bool enabled = at >= 0 && at < _mapShots.Count;
             MapMesh mesh = holder.gameObject.AddComponent<MapMesh>();
-            MapMesh icon = mesh;
             Color32 color = enabled ? TextColor : new Color(1f, 1f, 1f, 0.2f);
             mesh.Quad(0f, 0f, 32f, 32f, new Color32(255, 255, 255, 24));
-            icon.Arrow(by > 0 ? -1f : 3f, 1f, 30f, new Vector2(by, 0f), color);
-            icon.Quad(by > 0 ? 23f : 6f, 9f, 3f, 14f, color);
+            mesh.Arrow(by > 0 ? -1f : 3f, 1f, 30f, new Vector2(by, 0f), color);
+            mesh.Quad(by > 0 ? 23f : 6f, 9f, 3f, 14f, color);
             if (!enabled)
                 return;
             Button button = holder.gameObject.AddComponent<Button>();
             button.transition = Selectable.Transition.None;
             button.targetGraphic = mesh;
-            int captured = by;
-            button.onClick.AddListener(delegate { StepMap(captured); });
+            button.onClick.AddListener(delegate { StepMap(by); });
         }
 
         /// The run plays itself: another shot after a beat, until the last one.

@@ -567,64 +567,63 @@ namespace MiviTor
         /// <summary>The value this slot is supposed to produce, for comparison with what is seen.</summary>
         private static string Expected(string effectID, int slot)
         {
-            // This uses the same 0..2 clamp as Clamp3, for the parameter tables.
-            int s = slot < 0 ? 0 : slot > 2 ? 2 : slot;
+            int s = Clamp3(slot);
             switch (effectID)
             {
                 case "CutLocalTag":
-                    return Tax.TaxEffectParameters.CUT_LOCAL_TAG_CHANCE_PERCENTS[s] + "% of " + LocalTagTarget();
+                    return TaxEffectParameters.CUT_LOCAL_TAG_CHANCE_PERCENTS[s] + "% of " + LocalTagTarget();
                 case "CutBuffCash":
-                    return Tax.TaxEffectParameters.CUT_BUFF_CASH_CHANCE_PERCENTS[s] + "% of buff cash";
+                    return TaxEffectParameters.CUT_BUFF_CASH_CHANCE_PERCENTS[s] + "% of buff cash";
                 case "NoTagRandomPatron":
-                    return Tax.TaxEffectParameters.NO_TAG_RANDOM_PATRON_CHANCE_PERCENTS[s] + "% of "
+                    return TaxEffectParameters.NO_TAG_RANDOM_PATRON_CHANCE_PERCENTS[s] + "% of "
                            + TaxPatronResourceCutService.TargetPatron;
                 case "Centralization":
-                    return Tax.TaxEffectParameters.CENTRALIZATION_DELIVERY_CANCELLATION_CHANCE_PERCENTS[s]
+                    return TaxEffectParameters.CENTRALIZATION_DELIVERY_CANCELLATION_CHANCE_PERCENTS[s]
                            + "% of sales";
                 case "HarvestRockPenalty":
-                    return "toughness x" + Tax.TaxEffectParameters.HARVEST_ROCK_TOUGHNESS_MULTIPLIERS[s];
+                    return "toughness x" + TaxEffectParameters.HARVEST_ROCK_TOUGHNESS_MULTIPLIERS[s];
                 case "HarvestTreePenalty":
-                    return "toughness x" + Tax.TaxEffectParameters.HARVEST_TREE_TOUGHNESS_MULTIPLIERS[s];
+                    return "toughness x" + TaxEffectParameters.HARVEST_TREE_TOUGHNESS_MULTIPLIERS[s];
                 case "LongerCraft":
-                    return "time x" + Tax.TaxEffectParameters.LONGER_CRAFT_REQUIRE_TIME_MULTIPLIERS[s]
-                           + " over " + Tax.TaxEffectParameters.LONGER_CRAFT_REQUIRE_TIME_THRESHOLDS[s] + "s";
+                    return "time x" + TaxEffectParameters.LONGER_CRAFT_REQUIRE_TIME_MULTIPLIERS[s]
+                           + " over " + TaxEffectParameters.LONGER_CRAFT_REQUIRE_TIME_THRESHOLDS[s] + "s";
                 case "SampleProvision":
                     return "result -> 1 when >= "
-                           + Tax.TaxEffectParameters.SAMPLE_PROVISION_RESULT_COUNT_THRESHOLDS[s];
+                           + TaxEffectParameters.SAMPLE_PROVISION_RESULT_COUNT_THRESHOLDS[s];
                 case "ReduceTagCraftResult":
-                    return "result " + Tax.TaxEffectParameters.REDUCE_TAG_CRAFT_RESULT_COUNT_DELTAS[s];
+                    return "result " + TaxEffectParameters.REDUCE_TAG_CRAFT_RESULT_COUNT_DELTAS[s];
                 case "ReduceItemCraftResult":
-                    return "result " + Tax.TaxEffectParameters.REDUCE_ITEM_CRAFT_RESULT_COUNT_DELTAS[s];
+                    return "result " + TaxEffectParameters.REDUCE_ITEM_CRAFT_RESULT_COUNT_DELTAS[s];
                 case "SlowConveyor":
                     return "conveyor -"
-                           + (Tax.TaxEffectParameters.SLOW_CONVEYOR_REDUCTION_RATES[s] * 100f) + "%";
+                           + (TaxEffectParameters.SLOW_CONVEYOR_REDUCTION_RATES[s] * 100f) + "%";
                 case "LockRandomPatron":
                     return "work speed x"
-                           + Tax.TaxEffectParameters.LOCK_RANDOM_PATRON_WORK_SPEED_MULTIPLIERS[s]
+                           + TaxEffectParameters.LOCK_RANDOM_PATRON_WORK_SPEED_MULTIPLIERS[s]
                            + " on " + TaxPatronLockService.LockedPatron;
                 case "FamCountPenalty":
-                    return "+" + Tax.TaxEffectParameters.FAM_COUNT_PENALTIES_PER_FAM[s] + " per fam";
+                    return "+" + TaxEffectParameters.FAM_COUNT_PENALTIES_PER_FAM[s] + " per fam";
                 case "LandCountPenalty":
-                    return "+" + Tax.TaxEffectParameters.LAND_COUNT_PENALTIES_PER_LAND[s] + " per land";
+                    return "+" + TaxEffectParameters.LAND_COUNT_PENALTIES_PER_LAND[s] + " per land";
                 case "OrderExecutePenalty":
-                    return "+" + Tax.TaxEffectParameters.ORDER_EXECUTE_PENALTIES_PER_ORDER[s] + " per order";
+                    return "+" + TaxEffectParameters.ORDER_EXECUTE_PENALTIES_PER_ORDER[s] + " per order";
                 case "CutBuffResource":
-                    return Tax.TaxEffectParameters.CUT_BUFF_RESOURCE_CHANCE_PERCENTS[s] + "% of buff resources";
+                    return TaxEffectParameters.CUT_BUFF_RESOURCE_CHANCE_PERCENTS[s] + "% of buff resources";
                 case "LowPriceCashCut":
                     return "no cash at price <= "
-                           + Tax.TaxEffectParameters.LOW_PRICE_CASH_THRESHOLDS[s];
+                           + TaxEffectParameters.LOW_PRICE_CASH_THRESHOLDS[s];
                 case "HighPriceCashCut":
                     return "no cash at price >= "
-                           + Tax.TaxEffectParameters.HIGH_PRICE_CASH_THRESHOLDS[s];
+                           + TaxEffectParameters.HIGH_PRICE_CASH_THRESHOLDS[s];
                 case "BlockTopSales":
                     return "top "
-                           + Tax.TaxEffectParameters.BLOCK_TOP_SALES_RANK_COUNTS[s] + " blocked";
+                           + TaxEffectParameters.BLOCK_TOP_SALES_RANK_COUNTS[s] + " blocked";
                 case "ResourceDeficit":
                     return "balance -> "
-                           + Tax.TaxEffectParameters.RESOURCE_DEFICIT_TARGET_BALANCES[s];
+                           + TaxEffectParameters.RESOURCE_DEFICIT_TARGET_BALANCES[s];
                 case "ReducePactRarity":
                     return "-"
-                           + Tax.TaxEffectParameters.PACT_RARITY_REDUCTION_POINTS[s] + "% rare pacts";
+                           + TaxEffectParameters.PACT_RARITY_REDUCTION_POINTS[s] + "% rare pacts";
                 default:
                     return "-";
             }
@@ -1212,40 +1211,40 @@ namespace MiviTor
                 {
                     return;
                 }
-                Recipe le = __instance.OnGoingRecipe;
-                if (le == null || le.Result == null)
+                Recipe recipe = __instance.OnGoingRecipe;
+                if (recipe == null || recipe.Result == null)
                 {
                     return;
                 }
-                // lost holds the craft's result count after every modifier. It is the number of
+                // produced holds the craft's result count after every modifier. It is the number of
                 // units that were produced, and it scales the slow-down losses below.
-                int lost = le.Result.Count;
+                int produced = recipe.Result.Count;
                 // residue is how far the modified result fell below the base count; base 5 with a
                 // current count of 3 books 2 units to the active result tax. When no snapshot
                 // exists, the base equals the current count, so nothing is booked.
-                int residue = BaseResultCount(le) - lost;
+                int residue = BaseResultCount(recipe) - produced;
                 if (residue > 0)
                 {
                     string cut = ActiveResultCutTax();
                     if (cut != null)
                     {
-                        AddResultLoss(Entry(cut), le, residue);
+                        AddResultLoss(Entry(cut), recipe, residue);
                     }
                 }
                 // The loss is booked only while LongerCraft is active and the recipe's effective
                 // time is above its own time at this crafter's speed.
-                if (lost > 0 && IsActive("LongerCraft") &&
-                    IsSlowedNow(__instance, le))
+                if (produced > 0 && IsActive("LongerCraft") &&
+                    IsSlowedNow(__instance, recipe))
                 {
                     // The extra output lost to a longer require time is count * (m - 1). With m =
                     // 1.5 and a result of 4, 2 units go per craft. Fractions are kept in SlowCarry
                     // until they make a whole unit.
                     float m = TaxEffectParameters.LONGER_CRAFT_REQUIRE_TIME_MULTIPLIERS[
                         Clamp3(SlotOf("LongerCraft"))];
-                    AddResultLoss(Entry("LongerCraft"), le, Carry(SlowCarry, le, lost * (m - 1f)));
+                    AddResultLoss(Entry("LongerCraft"), recipe, Carry(SlowCarry, recipe, produced * (m - 1f)));
                 }
                 // At a work speed multiplier s, the lost output per finished result is 1/s - 1.
-                if (lost > 0 && IsActive("LockRandomPatron") &&
+                if (produced > 0 && IsActive("LockRandomPatron") &&
                     IsLockedFam(__instance))
                 {
                     float s = LockRandomPatronTaxEffect.GetWorkSpeedMultiplier(
@@ -1255,8 +1254,8 @@ namespace MiviTor
                     // craft.
                     if (s > 0f)
                     {
-                        AddResultLoss(Entry("LockRandomPatron"), le,
-                            Carry(LockCarry, le, lost * (1f / s - 1f)));
+                        AddResultLoss(Entry("LockRandomPatron"), recipe,
+                            Carry(LockCarry, recipe, produced * (1f / s - 1f)));
                     }
                 }
             }
