@@ -254,8 +254,8 @@ namespace IxreNia
         static void HideButton(RectTransform row, RunSummary run, bool hidden)
         {
             // A plain x when the font lacks the multiplication sign.
-            bool graceful = _font != null && _font.HasCharacter('×', true);
-            var label = Cell(row, hidden ? "+" : (graceful ? "×" : "x"), Font, DimColor, 30f, false);
+            bool glyph = _font != null && _font.HasCharacter('×', true);
+            var label = Cell(row, hidden ? "+" : (glyph ? "×" : "x"), Font, DimColor, 30f, false);
             label.alignment = TextAlignmentOptions.Center;
             // The label must receive raycasts, or the button on it never sees a click.
             label.raycastTarget = true;

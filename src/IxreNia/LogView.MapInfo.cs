@@ -302,7 +302,7 @@ namespace IxreNia
         // consume/produce: each recorded rate as its own icon next to the amount per second
         private static void InfoRates(RectTransform box, MapObj o, int kind, string label)
         {
-            RectTransform t = null;
+            RectTransform row = null;
             string psec = Safe(delegate { return LocalizedTextGetter.GetPactData("sec"); }, "s");
             for (int i = 0; i < o.Rates.Count; i++)
             {
@@ -313,21 +313,21 @@ namespace IxreNia
                 }
                 // The row and its label are created on the first rate of this kind, so a kind with
                 // no rates adds nothing to the panel.
-                if (t == null)
+                if (row == null)
                 {
-                    t = Row(box, 32);
-                    HorizontalLayoutGroup hlg = t.GetComponent<HorizontalLayoutGroup>();
+                    row = Row(box, 32);
+                    HorizontalLayoutGroup hlg = row.GetComponent<HorizontalLayoutGroup>();
                     hlg.padding = new RectOffset(0, 0, 0, 0);
                     hlg.spacing = 4f;
-                    Cell(t, label, InfoFont, DimColor);
-                    Gap(t, 6f);
+                    Cell(row, label, InfoFont, DimColor);
+                    Gap(row, 6f);
                 }
-                Icon(t, InfoSprite(rate.Id), InfoIcon);
+                Icon(row, InfoSprite(rate.Id), InfoIcon);
                 // Rates below 1 keep three decimals so small rates stay readable. For example,
                 // 0.125 shows as "0.125" where "0.##" would give "0.13", and 12.5 shows as "12.5".
                 string perSec = rate.PerSec >= 1f ? rate.PerSec.ToString("0.##") : rate.PerSec.ToString("0.###");
-                Cell(t, perSec + "/" + psec, InfoFont, TextColor);
-                Gap(t, 8f);
+                Cell(row, perSec + "/" + psec, InfoFont, TextColor);
+                Gap(row, 8f);
             }
         }
         private static void InfoText(RectTransform box, string value, Color color)
@@ -353,11 +353,11 @@ namespace IxreNia
         {
             const int size = 18;
             RectTransform arrow = Rect("Arrow", row);
-            LayoutElement le = arrow.gameObject.AddComponent<LayoutElement>();
-            le.minWidth = size;
-            le.preferredWidth = size;
-            le.minHeight = size;
-            le.preferredHeight = size;
+            LayoutElement layout = arrow.gameObject.AddComponent<LayoutElement>();
+            layout.minWidth = size;
+            layout.preferredWidth = size;
+            layout.minHeight = size;
+            layout.preferredHeight = size;
             MapMesh mesh = arrow.gameObject.AddComponent<MapMesh>();
             mesh.raycastTarget = false;
             // The arrow points right, from the ingredients to the result. It is drawn only when

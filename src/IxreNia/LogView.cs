@@ -245,11 +245,11 @@ internal static partial class LogView
         closeButton.targetGraphic = close;
         closeButton.onClick.AddListener(() => Close());
         _filterRow = Row(panel, RowHeight);
-        PlaceAbove(_filterRow, 72f, 12);
+        PinRow(_filterRow, 72f, 12);
         _filterRow.GetComponent<HorizontalLayoutGroup>().spacing = 4f;
 
         _headRow = Row(panel, 32);
-        PlaceAbove(_headRow, 116f, 18);
+        PinRow(_headRow, 116f, 18);
 
         ScrollRect scrollRect;
         _list = Scroll(panel, out scrollRect);
@@ -286,13 +286,13 @@ internal static partial class LogView
         resultRect.sizeDelta = new Vector2(700f, 48f);
 
         _summaryRow = Row(panel, RowHeight);
-        PlaceAbove(_summaryRow, 64f, 6);
+        PinRow(_summaryRow, 64f, 6);
 
         _tabRow = Row(panel, RowHeight);
-        PlaceAbove(_tabRow, 112f, 6);
+        PinRow(_tabRow, 112f, 6);
 
         _statTabRow = Row(panel, RowHeight);
-        PlaceAbove(_statTabRow, ContentTop, 6);
+        PinRow(_statTabRow, ContentTop, 6);
 
         _mapPane = Rect("MapPane", panel);
         _mapPane.anchorMin = new Vector2(0f, 0f);
@@ -365,7 +365,7 @@ internal static partial class LogView
     /// The row must have a LayoutElement and a HorizontalLayoutGroup, and its height comes from the
     /// element's minHeight. 1752 is the panel's 1800 less 24 on each side.
     /// </summary>
-    private static void PlaceAbove(RectTransform row, float top, int sidePadding)
+    private static void PinRow(RectTransform row, float top, int sidePadding)
     {
         row.anchorMin = new Vector2(0f, 1f);
         row.anchorMax = new Vector2(0f, 1f);

@@ -18,8 +18,8 @@ namespace IxreNia
         public DateTime StartedLocal;    // as the game wrote it, local time
         public DateTime StartedUtc;
         public DateTime EndedUtc;
-        public string Result;            // "won", "lost", ...
-        public string EndReason;         // reached, loseIfDisenchanted, ...
+        public string Result;            // "Victory", or how else the run ended
+        public string EndReason;         // "DefeatTimeUp" when time ran out, ...
         public double ElapsedSeconds;
         public string GameMode;          // mikagemode, hardmikagemode, nightmare
         public string Difficulty;

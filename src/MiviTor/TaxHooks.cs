@@ -339,12 +339,12 @@ namespace MiviTor
             {
                 return false;
             }
-            EditIfFamAdd.FamType ft;
-            if (!Patrons.FAM.TryGetValue(locked, out ft))
+            EditIfFamAdd.FamType famType;
+            if (!Patrons.FAM.TryGetValue(locked, out famType))
             {
                 return false;
             }
-            return ((FamObject)crafter).GetFamType() == ft;
+            return ((FamObject)crafter).GetFamType() == famType;
         }
 
         /// <summary>
@@ -420,25 +420,25 @@ namespace MiviTor
             {
                 return;
             }
-            ItemCount ic = recipe.Result as ItemCount;
-            if (ic != null)
+            ItemCount itemCount = recipe.Result as ItemCount;
+            if (itemCount != null)
             {
-                AddItemLoss(entry, ic.ItemID, lostCount);
+                AddItemLoss(entry, itemCount.ItemID, lostCount);
                 return;
             }
             // A result that is neither an item count nor a tag count is not booked.
-            TagCount tc = recipe.Result as TagCount;
-            if (tc != null)
+            TagCount tagCount = recipe.Result as TagCount;
+            if (tagCount != null)
             {
                 // Where the result is a payable resource it is listed as a lost resource,
                 // otherwise in the tag breakdown.
-                if (IsPayableTag(tc.TagID))
+                if (IsPayableTag(tagCount.TagID))
                 {
-                    entry.AddLostResource(tc.TagID, lostCount);
+                    entry.AddLostResource(tagCount.TagID, lostCount);
                 }
                 else
                 {
-                    entry.AddLostTag(tc.TagID, lostCount);
+                    entry.AddLostTag(tagCount.TagID, lostCount);
                 }
             }
         }
@@ -496,12 +496,12 @@ namespace MiviTor
             // only from an Apply is added after them with its recorded slot.
             List<string> ids = new List<string>();
             List<int> slots = new List<int>();
-            TaxSlotData[] sl = Slots();
-            if (sl != null)
+            TaxSlotData[] live = Slots();
+            if (live != null)
             {
-                for (int i = 0; i < sl.Length; i++)
+                for (int i = 0; i < live.Length; i++)
                 {
-                    ids.Add(sl[i].EffectID);
+                    ids.Add(live[i].EffectID);
                     slots.Add(i);
                 }
             }
@@ -678,13 +678,13 @@ namespace MiviTor
             }
             catch (Exception) { }
 
-            ItemLoss il = entry.GetItem(itemID);
+            ItemLoss loss = entry.GetItem(itemID);
             if (item == null)
             {
-                il.Count += count;
+                loss.Count += count;
                 return;
             }
-            il.Add(count, item.tag1Runtime, item.tag1CountRuntime,
+            loss.Add(count, item.tag1Runtime, item.tag1CountRuntime,
                 item.tag2Runtime, item.tag2CountRuntime, item.tag3Runtime, item.tag3CountRuntime);
         }
 
