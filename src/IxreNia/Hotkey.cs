@@ -21,11 +21,11 @@ internal sealed class Hotkey
 
     public override string ToString() => _text;
 
-    internal static Hotkey? Parse(string? spec)
+    internal static Hotkey Parse(string spec)
     {
         if (string.IsNullOrEmpty(spec)) return null;
         bool ctrl = false, alt = false, shift = false;
-        string? main = null;
+        string main = null;
         // The last non-modifier part wins, so "A+B" binds B. Empty parts from "Shift++F8" or a
         // trailing plus are skipped.
         foreach (var part in spec.Split(new[] { '+' }, StringSplitOptions.None))
@@ -51,7 +51,7 @@ internal sealed class Hotkey
         catch (Exception) { return null; } // unknown key name → unparseable; treat as "no hotkey"
     }
 
-    internal bool WasPressedThisFrame(Keyboard? kb)
+    internal bool WasPressedThisFrame(Keyboard kb)
     {
         if (kb == null) return false;
         bool ctrlHeld  = kb.leftCtrlKey.isPressed  || kb.rightCtrlKey.isPressed;
