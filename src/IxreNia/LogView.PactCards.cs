@@ -350,8 +350,8 @@ namespace IxreNia
         {
             var catalogSprite = PactSprite(id);
             // Only these two pacts have art redrawn; every other id returns the catalogue sprite.
-            string with = id == "SponsorFamLotteryPact" ? "CoinTossIcon" : id == "BuyFams" ? "FakeIdIcon" : null;
-            if (catalogSprite == null || run == null || with == null) return catalogSprite;
+            string maker = id == "SponsorFamLotteryPact" ? "CoinTossIcon" : id == "BuyFams" ? "FakeIdIcon" : null;
+            if (catalogSprite == null || run == null || maker == null) return catalogSprite;
             try
             {
                 var fams = new List<Fams.EditIfFamAdd.FamType>();
@@ -396,9 +396,9 @@ namespace IxreNia
                     var type = candidate.GetType();
                     // the mod shows nothing at all if either of these two has
                     // been switched to off, and the picture is then left as it was
-                    string switched = with == "CoinTossIcon" ? "CoinToss" : "FakeEmployeeId";
+                    string switched = maker == "CoinTossIcon" ? "CoinToss" : "FakeEmployeeId";
                     if (!EyeDropsOn(type, "Enabled") || !EyeDropsOn(type, switched)) break;
-                    var makerType = type.Assembly.GetType("LwfEyeDrops." + with);
+                    var makerType = type.Assembly.GetType("LwfEyeDrops." + maker);
                     var make = makerType != null ? makerType.GetMethod("Make", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic) : null;
                     if (make == null) break;
                     redrawn = make.Invoke(null, new object[] { catalogSprite, fams }) as Sprite;
